@@ -1,0 +1,87 @@
+using System.IO;
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace Valvalin;
+
+/// <summary>
+/// Copies every referenced audio file into one folder, naming each by its SHA-256, so identical
+/// audio is stored once.
+/// </summary>
+public static class ProjectMedia
+{
+    public static async Task<Session> CollectAsync(Session source, string directory)
+    {
+        directory = Path.GetFullPath(directory); Directory.CreateDirectory(directory);
+        // Keys are compared without case, so two spellings of one path are hashed and copied once.
+        var copy = ProjectStore.Clone(source); var collected = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        async Task<string> Normalize(string file)
+        {
+            var full = Path.GetFullPath(file);
+            if (collected.TryGetValue(full, out var existing)) return existing;
+            if (!File.Exists(full)) throw new FileNotFoundException("Locate preserved media before saving: " + Path.GetFileName(full));
+            string digest;
+            await using (var input = File.OpenRead(full)) digest = Convert.ToHexString(await SHA256.HashDataAsync(input)).ToLowerInvariant();
+            // Extensions longer than 12 characters or containing symbols become ".audio" so the
+            // target name stays plain.
+            string extension = Path.GetExtension(full).ToLowerInvariant(); if (extension.Length > 12 || extension.Skip(1).Any(c => !char.IsLetterOrDigit(c))) extension = ".audio";
+            string target = Path.Combine(directory, digest + extension);
+            // A file already named by its own hash inside the folder is left where it is.
+            if (!full.Equals(target, StringComparison.OrdinalIgnoreCase))
+            {
+                if (File.Exists(target))
+                {
+                    // An existing target with the same name must hash the same, otherwise the save
+                    // fails instead of overwriting it.
+                    await using var existingFile = File.OpenRead(target); if (Convert.ToHexString(await SHA256.HashDataAsync(existingFile)).ToLowerInvariant() != digest) throw new IOException("Collected media was changed outside VALVALIN. Existing audio was not overwritten.");
+                }
+                else
+                {
+                    // A unique temporary name and CreateNew keep concurrent collections from
+                    // writing into the same file.
+                    string temporary = target + "." + Guid.NewGuid().ToString("N") + ".collecting";
+                    try
+                    {
+                        await using (var sourceFile = File.OpenRead(full)) await using (var destination = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true)) await sourceFile.CopyToAsync(destination);
+                        // Rehashing the copy catches a source that changed between hashing and
+                        // copying.
+                        await using (var check = File.OpenRead(temporary)) if (Convert.ToHexString(await SHA256.HashDataAsync(check)).ToLowerInvariant() != digest) throw new IOException("Audio changed during collection. Stop recording and save again.");
+                        // Does not overwrite; if another copy appeared meanwhile the move throws.
+                        File.Move(temporary, target, false);
+                    }
+                    finally { if (File.Exists(temporary)) File.Delete(temporary); }
+                }
+            }
+            collected[full] = target; return target;
+        }
+        foreach (var clip in copy.Tracks)
+        {
+            for (int i = 0; i < clip.RetainedFiles.Count; i++) clip.RetainedFiles[i] = await Normalize(clip.RetainedFiles[i]);
+            foreach (var sample in InstrumentMedia.Samples(clip.Midi)) sample.File = await Normalize(sample.File);
+            if (clip.OriginalFile != "") clip.OriginalFile = await Normalize(clip.OriginalFile);
+            clip.File = await Normalize(clip.File);
+        }
+        return copy;
+    }
+}
+
+public sealed class RackPresetDocument
+{
+    public string Format { get; set; } = "VALVALIN-RACK";
+    public int Version { get; set; } = 1;
+    public string Name { get; set; } = "My sound";
+    public TrackEffects Effects { get; set; } = new();
+}
+
+public static class RackPresets
+{
+    /// <summary>
+    /// Validation runs before anything is written, so an invalid rack never creates a file; the
+    /// rack is copied before saving.
+    /// </summary>
+    public static void Save(string path, string name, TrackEffects effects) { effects.Validate(); effects.ValidateRack(); if (string.IsNullOrWhiteSpace(name) || name.Length > 100) throw new InvalidDataException("Choose a preset name up to 100 characters."); string full=Path.GetFullPath(path), temp=full+".tmp"; Directory.CreateDirectory(Path.GetDirectoryName(full)!); File.WriteAllText(temp, JsonSerializer.Serialize(new RackPresetDocument{Name=name,Effects=NativeRack.Copy(effects)},new JsonSerializerOptions{WriteIndented=true})); File.Move(temp,full,true); }
+    /// <summary>
+    /// Files larger than 64 KiB are refused before any text is read.
+    /// </summary>
+    public static RackPresetDocument Load(string path) { if(new FileInfo(path).Length>65536) throw new InvalidDataException("Preset file is too large."); var preset=JsonSerializer.Deserialize<RackPresetDocument>(File.ReadAllText(path)) ?? throw new InvalidDataException("Empty preset."); if(preset.Format!="VALVALIN-RACK"||preset.Version!=1||preset.Name is null||preset.Name.Length>100||preset.Effects is null) throw new InvalidDataException("Unsupported rack preset."); preset.Effects.Validate(); preset.Effects.ValidateRack(); return preset; }
+}
