@@ -63,8 +63,8 @@ public partial class App : Application
                 // The host window is created but never shown. It exists only so the portal window
                 // has an owner, and it is closed through ClosePreview afterwards.
                 var host = new MainWindow();
-                var window = new BeatPortalWindow(host, (_, _) => Task.CompletedTask);
-                var element = (FrameworkElement)window.Content;
+                var portal = new BeatPortalWindow(host, (_, _) => Task.CompletedTask);
+                var element = (FrameworkElement)portal.Content;
                 // The window is never shown, so layout has not run. Measure and Arrange must
                 // happen before Render, or the bitmap comes out empty or unsized.
                 element.Measure(new Size(880, 660));
@@ -79,7 +79,7 @@ public partial class App : Application
                 // does not exist yet.
                 Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
                 using (var stream = File.Create(destination)) frame.Save(stream);
-                window.Close();
+                portal.Close();
                 host.ClosePreview();
                 Shutdown();
                 return;

@@ -24,6 +24,7 @@ public sealed class BeatStudioWindow : Window
     readonly MainWindow studio;
     readonly double bpm;
     readonly TextBlock status;
+    public BeatStudioWindow(MainWindow owner, double bpm = 120, BeatProject? project = null) => throw new NotImplementedException("BeatStudioWindow's constructor is not written yet.");
     public MidiPattern Pattern
     {
         get

@@ -109,6 +109,7 @@ public sealed class MidiEditorWindow : Window
     public MidiPattern Pattern { get { return roll.Pattern; } }
     public double Tempo { get; private set; }
     public string RenderedPluginFile { get; private set; } = "";
+    public MidiEditorWindow(MainWindow owner, MidiPattern? pattern, double bpm) => throw new NotImplementedException("MidiEditorWindow's constructor is not written yet.");
 
     private void Read()
     {

@@ -149,7 +149,7 @@ public static class NextStudioVerification
         Assert(analysis.Waveform.Length == 256 && analysis.Waveform.All(v => v == 0), "Recording Focus waveform comes from actual analyzed input, including silence");
         if (models)
         {
-            var lyricDraft = await LocalSongCoach.DraftAsync("Write a short original two-line song chorus about city lights.", "Test song, C minor, 120 BPM");
+            var lyricDraft = await LocalSongCoach.DraftAsync("Write a short original two-line song chorus about city lights.", "Test song, C minor, 120 BPM", CancellationToken.None);
             // Both strings are checked so that the tool's help text or the input end marker never
             // leaks into the draft.
             Assert(lyricDraft.Length > 15 && !lyricDraft.Contains("available commands:") && !lyricDraft.Contains("VALVALIN_INPUT_END_"), "Bundled local text model generates a draft without exposing CLI framing");

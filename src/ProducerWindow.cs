@@ -75,9 +75,9 @@ public sealed class ProducerWindow : Window
         WrapPanel buttons = new(); Button before = new() { Content = "▶ Original" };
         // Playback gets its own clone, so the audition engine never holds the original or the
         // preview instance.
-        before.Click += async (_, _) => await Run(() => audition.PlayAsync(ProjectStore.Clone(original))); buttons.Children.Add(before);
+        before.Click += async (_, _) => await Run(() => audition.PlayAsync(ProjectStore.Clone(original), 0, -1)); buttons.Children.Add(before);
         Button after = new() { Content = "▶ Preview" };
-        after.Click += async (_, _) => await Run(() => preview == null ? System.Threading.Tasks.Task.CompletedTask : audition.PlayAsync(ProjectStore.Clone(preview))); buttons.Children.Add(after);
+        after.Click += async (_, _) => await Run(() => preview == null ? System.Threading.Tasks.Task.CompletedTask : audition.PlayAsync(ProjectStore.Clone(preview), 0, -1)); buttons.Children.Add(after);
         Button stop = new() { Content = "■ Stop" }; stop.Click += (_, _) => audition.StopPlayback(); buttons.Children.Add(stop);
         Button halt = new() { Content = "Cancel analysis" };
         halt.Click += (_, _) => work?.Cancel();

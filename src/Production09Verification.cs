@@ -38,7 +38,7 @@ public static class Production09Verification
         // full rendered length, including any tail.
         float[] Render(Session session)
         {
-            using var mixer = new SessionMixer(session, 0, accelerate: true);
+            using var mixer = new SessionMixer(session, 0, applyPlugins: true);
             var buffer = new float[2048];
             var values = new List<float>();
             int read;
@@ -124,7 +124,7 @@ public static class Production09Verification
         // reference through clip.
         var loopProject = ProjectStore.Clone(latencyProject);
         loopProject.LoopStart = 0; loopProject.LoopEnd = clip.Duration;
-        using (var loop = new LoopingMixer(loopProject, 0, accelerate: true))
+        using (var loop = new LoopingMixer(loopProject, 0, looping: true))
         {
             // Three whole loop lengths in one read show each pass returns full, equally aligned
             // audio at the boundaries.
@@ -279,7 +279,7 @@ public static class Production09Verification
         // by at least 35 percent.
         Assert(Acoustics(restored.Audio.Samples, 4800, 14400) < Acoustics(noisy, 4800, 14400) * .65 && restored.Audio.Frames == noisyClip.Frames && noisy.SequenceEqual(originalBytes),
             "Vocal cleanup lowers learned noise while preserving source bytes and duration");
-        double restoredPitch = MusicAnalysis.DetectPitch(restored.Audio.Samples, 48000, 50000).Hertz;
+        double restoredPitch = MusicAnalysis.DetectPitch(restored.Audio.Samples, 48000, 50000, 4096).Hertz;
         Assert(restoredPitch > 0 && Math.Abs(restoredPitch - 440) < 3, "Vocal cleanup retains the voiced fundamental");
 
         float[] clicked = Enumerable.Range(0, 48000).Select(i => (float)(.2 * Math.Sin(2 * Math.PI * 440 * i / 48000.0))).ToArray();
@@ -301,7 +301,7 @@ public static class Production09Verification
         // Shifting by 9600 samples is a 200 ms delay at 48 kHz.
         float[] delayed = new float[alignedTarget.Length]; Array.Copy(alignedTarget, 0, delayed, 9600, delayed.Length - 9600);
         var aligned = VocalRestoration.Align(new ClipAudio(delayed, 48000, 1), new ClipAudio(alignedTarget, 48000, 1), 1);
-        Assert(Math.Abs(aligned.Offset - .2) < .02 && aligned.Confidence > .9 && aligned.Audio.Frames == delayed.Length,
+        Assert(Math.Abs(aligned.OffsetSeconds - .2) < .02 && aligned.Confidence > .9 && aligned.Audio.Frames == delayed.Length,
             "Vocal alignment recovers a known 200 ms envelope delay without changing duration");
 
         // Recovery checks use the application's own session folder, presumably so Pending() scans

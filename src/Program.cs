@@ -16,9 +16,6 @@ using NAudio.MediaFoundation;
 using UiColor = System.Windows.Media.Color;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
-using NetSparkle;
-using NetSparkle.Interfaces;
-using NetSparkle.Enums;
 using Application = System.Windows.Application;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;
@@ -168,7 +165,7 @@ public static class GuidedStudioPreview {
             "producer" => new ProducerWindow(owner, owner.ProductionVisualSession, owner.ProductionVisualSession.Tracks[0].Id, owner.SessionMediaFolder, _ => Task.CompletedTask),
             "master" => new MasterStudioWindow(owner, owner.ProductionVisualSession),
             "chain" => new LiveChainWindow(owner, new(), null),
-            "plugins" => new PluginStudioWindow(owner, owner.ProductionVisualSession.Tracks[0], owner.SessionMediaFolder, owner.ProductionVisualSession.Bpm, false, null),
+            "plugins" => new PluginStudioWindow(owner, owner.SessionMediaFolder, owner.ProductionVisualSession.Tracks[0], owner.ProductionVisualSession.Bpm, false, "", "", []),
             "setup" => new StudioSettingsWindow(owner, owner.ProductionVisualSession, false, false, false, false, true, null, false, "", 0, false, null, null),
             "automation" => new AutomationEditorWindow(owner, owner.ProductionVisualSession.Tracks[0]),
             "comp" => new CompEditorWindow(owner, owner.ProductionVisualSession.Tracks),

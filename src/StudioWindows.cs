@@ -32,6 +32,7 @@ public sealed class StudioSettingsWindow : Window
     private readonly ComboBox scale;
     private readonly Slider strength;
     private readonly Slider retune;
+    public StudioSettingsWindow(MainWindow owner, Session session, bool monitorOn, bool tuneOn, bool takeOn, bool loopOn, bool snapOn, PitchSettings? live, bool useAsio, string asioDriver, int inputChannel, bool rackOn, TrackEffects? rack, LivePluginSettings? plugins) => throw new NotImplementedException("StudioSettingsWindow's constructor is not written yet.");
     public bool UseAsio => asio.IsChecked == true;
     public string AsioDriver => drivers.SelectedItem?.ToString() ?? "";
     /// <summary>

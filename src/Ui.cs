@@ -89,19 +89,32 @@ public static class StudioChrome
   {var b=new Button{Content=item.Item1,Width=42,Padding=new(0),Margin=new(0)};b.Click+=(_,_)=>item.Item2();buttons.Children.Add(b);}
   chromeBar.Children.Add(buttons);frame.Children.Add(chromeBar);
   var palette=StudioIdentity.Palette(window.Title);
-  var surface=new Border{Child=content,Margin=new Thickness(9,8,9,9),CornerRadius=new CornerRadius(14),BorderThickness=new Thickness(1),BorderBrush=new LinearGradientBrush(Color.FromArgb(70,palette.Accent.R,palette.Accent.G,palette.Accent.B),Color.FromArgb(25,palette.Secondary.R,palette.Secondary.G,palette.Secondary.B),50),Background=new SolidColorBrush(Color.FromArgb(110,6,12,23))};
+  var surface=new Border{Child=content,Margin=new Thickness(9,8,9,9),CornerRadius=new CornerRadius(14),BorderThickness=new Thickness(1),BorderBrush=new LinearGradientBrush(Color.FromArgb(70,palette.A.R,palette.A.G,palette.A.B),Color.FromArgb(25,palette.V.R,palette.V.G,palette.V.B),50),Background=new SolidColorBrush(Color.FromArgb(110,6,12,23))};
   Grid.SetRow(surface,1);frame.Children.Add(surface);window.Content=frame;
   var timer=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromMilliseconds(80)};
   // The backdrops advance 0.08 s per 80 ms tick only while the window is active and visible. The
   // timer stops when the window closes, so it does not keep the window alive.
-  timer.Tick+=(_,_)=>{if(window.IsActive&&window.WindowState!=WindowState.Minimized){waves.Advance(.08,false,false);field.Advance(.08,false,false);} };window.Loaded+=(_,_)=>timer.Start();window.Closed+=(_,_)=>timer.Stop();
+  timer.Tick+=(_,_)=>{if(window.IsActive&&window.WindowState!=WindowState.Minimized){waves.Advance(.08,false,false,0,0,default);field.Advance(.08,false,false,0,0,default);} };window.Loaded+=(_,_)=>timer.Start();window.Closed+=(_,_)=>timer.Stop();
  }
+}
+
+/// <summary>
+/// The studio's default accent (the VALVALIN palette) and the hairline colour of panels.
+/// </summary>
+public static class Theme
+{
+ public static readonly Color Accent=Color.FromRgb(86,243,221);
+ public static readonly Color Line=Color.FromRgb(42,55,75);
 }
 
 public static class StudioDialog
 {
  public static bool Confirm(Window owner,string message,string title="VALVALIN")=>Show(owner,message,title,true);
  public static void Notice(Window owner,string message,string title="VALVALIN")=>Show(owner,message,title,false);
+ /// <summary>
+ /// A dialog button; with a result, a click closes the dialog with that DialogResult.
+ /// </summary>
+ public static Button Button(string label,bool isDefault,bool? result=null){var button=new Button{Content=label,IsDefault=isDefault,IsCancel=result==false};if(result is bool value)button.Click+=(s,_)=>{if(Window.GetWindow((DependencyObject)s) is Window w)w.DialogResult=value;};return button;}
  static bool Show(Window owner,string message,string title,bool confirm)
  {
   var dialog=new Window{Title=title,Owner=owner,Width=560,SizeToContent=SizeToContent.Height,MinHeight=200,MaxHeight=600,ResizeMode=ResizeMode.NoResize,WindowStartupLocation=WindowStartupLocation.CenterOwner};

@@ -8,7 +8,6 @@ using NetSparkleUpdater.Configurations;
 using NetSparkleUpdater.Enums;
 using NetSparkleUpdater.Interfaces;
 using NetSparkleUpdater.SignatureVerifiers;
-using NetSparkleUpdater.UI.WPF;
 using System;
 using System.Buffers.Binary;
 using System.IO;

@@ -204,3 +204,24 @@ public static class VocalRestoration
 }
 
 public sealed record RestorationResult(ClipAudio Audio, int ClicksRepaired, int BreathCandidates, string ProfileDescription);
+
+/// <summary>
+/// Cleanup strengths from 0 to 1 and the noise-only profile interval in clip seconds; a profile
+/// start below zero means the quiet frames are found automatically.
+/// </summary>
+public sealed class RestorationOptions
+{
+    public double NoiseReduction { get; set; } = .5;
+    public double BreathReduction { get; set; } = .3;
+    public bool RemoveClicks { get; set; } = true;
+    public double ProfileStart { get; set; } = -1;
+    public double ProfileEnd { get; set; } = -1;
+    public void Validate(double clipSeconds)
+    {
+        if (!double.IsFinite(NoiseReduction) || NoiseReduction is < 0 or > 1 || !double.IsFinite(BreathReduction) || BreathReduction is < 0 or > 1)
+            throw new System.IO.InvalidDataException("Cleanup strengths must be between 0 and 1.");
+        if (ProfileStart < 0) return;
+        if (!double.IsFinite(ProfileStart) || !double.IsFinite(ProfileEnd) || ProfileEnd <= ProfileStart || ProfileEnd > clipSeconds)
+            throw new System.IO.InvalidDataException("Choose a noise-only interval inside the clip, or -1 for automatic.");
+    }
+}
