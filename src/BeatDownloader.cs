@@ -66,8 +66,8 @@ public static class BeatDownloader {
             async Task Read(StreamReader reader,bool error){string? line;while((line=await reader.ReadLineAsync())!=null){
                 // The title is printed as JSON (%(title)j), so deserialising it restores quotes
                 // and escapes; a malformed line keeps the default title.
-                if(line.StartsWith("VALVALIN_TITLE:"))try{title=JsonSerializer.Deserialize<string>(line[13..])??title;}catch(JsonException){}
-                else if(line.StartsWith("VALVALIN_PROGRESS:")){var p=line[16..].Trim();if(Regex.IsMatch(p,@"^\d+(\.\d+)?%$"))progress?.Report("Downloading audio · "+p);}
+                if(line.StartsWith("VALVALIN_TITLE:"))try{title=JsonSerializer.Deserialize<string>(line[15..])??title;}catch(JsonException){}
+                else if(line.StartsWith("VALVALIN_PROGRESS:")){var p=line[18..].Trim();if(Regex.IsMatch(p,@"^\d+(\.\d+)?%$"))progress?.Report("Downloading audio · "+p);}
                 else if(error&&line.Contains("ERROR:")){errors.Enqueue(line.Length>600?line[..600]:line);while(errors.Count>3)errors.Dequeue();}}}
             process.Start();
             using var reg=timeout.Token.Register(Kill);

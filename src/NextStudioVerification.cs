@@ -299,17 +299,17 @@ public sealed class OpeningScene : System.Windows.FrameworkElement
         var fontSize = Math.Clamp(w * 0.105, 58, 148);
         var typeface = new System.Windows.Media.Typeface(new System.Windows.Media.FontFamily("Segoe UI"), System.Windows.FontStyles.Normal, System.Windows.FontWeights.Light, System.Windows.FontStretches.Normal);
         double step = fontSize * 0.71;
-        double total = step * 6;
+        double total = step * 8;
         double logoY = h * 0.41;
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < 8; i++)
         {
             // Letters start 0.11 s apart and each fades in over 0.9 s.
             double letter = Ease((seconds - 0.5 - i * 0.11) / 0.9);
             dc.PushOpacity(letter);
             var glyph = new System.Windows.Media.FormattedText("VALVALIN"[i].ToString(), System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, typeface, fontSize, new System.Windows.Media.LinearGradientBrush(System.Windows.Media.Colors.White, System.Windows.Media.Color.FromRgb((byte)(130 + i * 10), 220, 245), 45), System.Windows.Media.VisualTreeHelper.GetDpi(this).PixelsPerDip);
-            // The factor (i - 2.5) is symmetric around the middle of six letters, so before they
+            // The factor (i - 3.5) is symmetric around the middle of eight letters, so before they
             // settle they spread outward from the centre.
-            double x = w * 0.5 - total * 0.5 + i * step + (1 - letter) * (i - 2.5) * 25;
+            double x = w * 0.5 - total * 0.5 + i * step + (1 - letter) * (i - 3.5) * 25;
             dc.DrawText(glyph, new(x, logoY + (1 - letter) * 16));
             dc.Pop();
         }

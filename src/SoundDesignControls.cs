@@ -60,7 +60,7 @@ public static class SoundDesignControls
         s.ValueChanged += (_, _) =>
         {
             // A float property needs a boxed float; reflection will not narrow a boxed double.
-            property_info.SetValue(value, property_info.PropertyType == typeof(float) ? (float)s.Value : s.Value);
+            property_info.SetValue(value, property_info.PropertyType == typeof(float) ? (object)(float)s.Value : s.Value);
             label.Text = $"{title} · {s.Value:0.###} {unit}";
             // Called on every slider move, after the bound object and the label have been updated.
             changed();

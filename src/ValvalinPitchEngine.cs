@@ -45,11 +45,13 @@ public static class ValvalinPitchEngine
             VocalTiming.Apply(FormantProcessor.Shift(audio, settings.FormantSemitones, 150), settings.TimingEdits);
         var mono = audio.Mono();
         var track = MusicAnalysis.PitchTrack(mono, audio.Rate);
+        int first = 0, last = track.Count - 1;
         double HzAt(double sample)
         {
             // Pitch frames sit every 20 ms from 40 ms onward. Example: at 48 kHz, sample 48000 is
-            // 1 s, so frame (1 - 0.04) / 0.02 = 48.
-            int index = Math.Clamp((int)Math.Round((sample / audio.Rate - .04) / .02), 0, track.Count - 1);
+            // 1 s, so frame (1 - 0.04) / 0.02 = 48. The 20 ms padding around a voiced run reads
+            // the run's own edge frames, not the unvoiced ones beside it.
+            int index = Math.Clamp((int)Math.Round((sample / audio.Rate - .04) / .02), first, last);
             return track[index].Hertz;
         }
         if (track.Count(p => p.Hertz > 0) < 3)
@@ -84,9 +86,9 @@ public static class ValvalinPitchEngine
         {
             while (i < track.Count && track[i].Hertz <= 0) i++;
             if (i >= track.Count) break;
-            int first = i;
+            first = i;
             while (i < track.Count && track[i].Hertz > 0) i++;
-            int last = i - 1;
+            last = i - 1;
             // Each voiced run is padded by 20 ms on both sides and clamped to the clip.
             int start = Math.Max(0, (int)((track[first].Seconds - .02) * audio.Rate));
             int end = Math.Min(audio.Frames, (int)((track[last].Seconds + .02) * audio.Rate));
