@@ -1,0 +1,46 @@
+using Valvalin;
+using Xunit;
+
+public class LiveMonitorTests
+{
+    [Fact]
+    public void StudioChecksPass() => Assert.Contains("Live pitch: results are independent of device block boundaries and remain finite", StudioVerification.Run(TestAudio.Folder()));
+
+    [Fact]
+    public async Task ProductionChecksPass() => Assert.Contains("Live monitor: dry input is preserved and bypass is exact stereo duplication", await ProductionVerification.RunAsync(TestAudio.Folder()));
+}
+
+public class LiveMonitorRuleTests
+{
+    [Fact]
+    public async Task ExternalMonitorStreamsTheQueuedInputInStereo()
+    {
+        var monitor = new LiveInputMonitor(-1, null, true, null, null);
+        byte[] half = Enumerable.Range(0, 480).SelectMany(_ => new byte[] { 0x00, 0x40 }).ToArray();
+        monitor.Enqueue(half); monitor.Enqueue(half);
+        await monitor.FinishAsync();
+        var read = new float[1920];
+        Assert.Equal(read.Length, monitor.Stream.Read(read, 0, read.Length));
+        Assert.All(read, v => Assert.Equal(.5f, v));
+        Assert.Null(monitor.Error);
+    }
+
+    [Fact]
+    public void TunerDelayStaysWithin32Milliseconds()
+    {
+        float[] click = new float[4800]; click[100] = 1;
+        var output = new float[click.Length];
+        new LivePitch(new PitchSettings(Strength: 1)).Process(click, output);
+        int arrival = Array.IndexOf(output, output.Max());
+        Assert.InRange(arrival - 100, 1, 48 * 32);
+    }
+
+    [Fact]
+    public void CalibrationRefusesACaptureWithoutTheBurst()
+    {
+        var random = new Random(3);
+        float[] burst = Enumerable.Range(0, 512).Select(_ => (float)(random.NextDouble() * 2 - 1)).ToArray();
+        float[] hum = TestAudio.Sine(50, 2912, .5);
+        Assert.Throws<InvalidDataException>(() => LatencyCalibration.Estimate(burst, hum, 48000, 2400));
+    }
+}
