@@ -6,11 +6,6 @@ public static class Verification
     public static void Run(string folder) => throw new NotImplementedException("Verification is not written yet.");
 }
 
-public static class UpdateVerification
-{
-    public static Task RunAsync(string folder) => throw new NotImplementedException("UpdateVerification is not written yet.");
-}
-
 /// <summary>Edits a track's built-in rack (issue 6 writes it).</summary>
 public sealed class NativeRackWindow : System.Windows.Window
 {

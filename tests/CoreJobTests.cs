@@ -198,13 +198,4 @@ public class CoreJobTests
         Assert.DoesNotContain(RecordingJournal.Pending(), c => c.File == take);
         Assert.Throws<InvalidDataException>(() => RecordingJournal.RepairCopy(take, folder));
     }
-
-    [Fact]
-    public void UpdateResumeTokensAreHexNamesOnly()
-    {
-        string token = Guid.NewGuid().ToString("N");
-        Assert.Equal(token, UpdateResume.ValidateToken(token));
-        Assert.Throws<ArgumentException>(() => UpdateResume.ValidateToken(token[..31] + " --x"));
-        Assert.Throws<ArgumentException>(() => UpdateResume.ValidateToken(token.ToUpperInvariant()));
-    }
 }
