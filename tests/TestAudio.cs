@@ -11,5 +11,12 @@ static class TestAudio
         new ClipAudio(mono, 48000, 1).Write(file);
         var track = new AudioTrack { File = file, Name = name }; AudioFiles.Inspect(track); return track;
     }
+    public static float[] Mix(Session session)
+    {
+        using var mixer = new SessionMixer(session, 0, true);
+        var all = new List<float>(); var block = new float[4096]; int count;
+        while ((count = mixer.Read(block, 0, block.Length)) > 0) all.AddRange(block.Take(count));
+        return [.. all];
+    }
     public static double Cents(double hz, double reference) => 1200 * Math.Log2(hz / reference);
 }
