@@ -77,12 +77,6 @@ public class CoreJobTests
     }
 
     [Fact]
-    public void FormantRangeAndVoiceChecksPass() => Assert.NotEmpty(AdvancedPitchVerification.Run(TestAudio.Folder()));
-
-    [Fact]
-    public void BuiltInRackChecksPass() => Assert.NotEmpty(NativeRackVerification.Run(TestAudio.Folder()));
-
-    [Fact]
     public void VocalCleanupLowersNoiseAndAlignmentFindsTheDelay()
     {
         var random = new Random(5);

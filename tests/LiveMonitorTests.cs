@@ -4,10 +4,15 @@ using Xunit;
 public class LiveMonitorTests
 {
     [Fact]
-    public void StudioChecksPass() => Assert.Contains("Live pitch: results are independent of device block boundaries and remain finite", StudioVerification.Run(TestAudio.Folder()));
-
-    [Fact]
-    public async Task ProductionChecksPass() => Assert.Contains("Live monitor: dry input is preserved and bypass is exact stereo duplication", await ProductionVerification.RunAsync(TestAudio.Folder()));
+    public void VerifyModeRunsEveryStudioCheck()
+    {
+        string folder = TestAudio.Folder();
+        Verification.Run(folder);
+        string report = File.ReadAllText(Path.Combine(folder, "verification.json"));
+        Assert.Contains("Live pitch: results are independent of device block boundaries and remain finite", report);
+        Assert.Contains("Live monitor: dry input is preserved and bypass is exact stereo duplication", report);
+        Assert.Contains("Calibration: silence cannot produce a false successful measurement", report);
+    }
 }
 
 public class LiveMonitorRuleTests
