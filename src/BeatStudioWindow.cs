@@ -24,7 +24,92 @@ public sealed class BeatStudioWindow : Window
     readonly MainWindow studio;
     readonly double bpm;
     readonly TextBlock status;
-    public BeatStudioWindow(MainWindow owner, double bpm = 120, BeatProject? project = null) => throw new NotImplementedException("BeatStudioWindow's constructor is not written yet.");
+    public BeatStudioWindow(MainWindow owner, double bpm = 120, BeatProject? project = null)
+    {
+        studio = owner; this.bpm = bpm; audio = new AudioEngine();
+        // The window edits its own copy; the caller reads Pattern only after DialogResult is true.
+        document = project is null ? new BeatProject() : System.Text.Json.JsonSerializer.Deserialize<BeatProject>(System.Text.Json.JsonSerializer.Serialize(project))!;
+        if (owner.IsLoaded) Owner = owner;
+        Resources.MergedDictionaries.Add(owner.Resources);
+        Title = "BEAT DIRECTOR / DRUM STEPS"; Width = 1100; Height = 820; MinWidth = 900; MinHeight = 640; WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        var root = new StackPanel { Margin = new Thickness(24) };
+        root.Children.Add(SoundDesignControls.Label("VALVALIN / BEAT DIRECTOR", 28));
+        root.Children.Add(SoundDesignControls.Label("Click a step to add a hit, again for an accent, again to clear. Click a drum name to shape its sound. Four banks, one bar each, play in the sequence below.", 12));
+        var bankRow = new WrapPanel();
+        for (var b = 0; b < 4; b++) { var bank = b; banks[b] = new Button { Content = "Bank " + (char)('A' + b), MinWidth = 90 }; banks[b].Click += (_, _) => { page = bank; Paint(); }; bankRow.Children.Add(banks[b]); }
+        root.Children.Add(bankRow);
+        var grid = new Grid { Margin = new Thickness(0, 10, 0, 10) };
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(130) });
+        for (var s = 0; s < 16; s++) grid.ColumnDefinitions.Add(new ColumnDefinition());
+        for (var v = 0; v < 6; v++)
+        {
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(44) });
+            var voice = v;
+            var name = B(BeatStudio.Voices[v], () =>
+            {
+                var pad = new DrumPadWindow(studio, voice, document.Pads[voice]);
+                if (pad.ShowDialog() == true) document.Pads[voice] = pad.Pad;
+            });
+            name.ToolTip = "Shape this drum, or load and crop your own sample.";
+            Grid.SetRow(name, v); grid.Children.Add(name);
+            for (var s = 0; s < 16; s++)
+            {
+                var step = s;
+                // Empty becomes a hit (100), a hit becomes an accent (120), an accent clears.
+                var toggle = new ToggleButton { Margin = new Thickness(s % 4 == 0 ? 6 : 2, 2, 2, 2) };
+                toggle.Click += (_, _) => { var steps = document.Pages[page].Steps; var at = voice * 16 + step; steps[at] = steps[at] == 0 ? 100 : steps[at] < 110 ? 120 : 0; Paint(); };
+                steps[v, s] = toggle; Grid.SetRow(toggle, v); Grid.SetColumn(toggle, s + 1); grid.Children.Add(toggle);
+            }
+        }
+        root.Children.Add(grid);
+        var arrange = new WrapPanel();
+        arrange.Children.Add(SoundDesignControls.Label("SEQUENCE", 12));
+        order = new TextBox { Text = string.Join(",", document.Order.Select(n => (char)('A' + n))), Width = 220 };
+        arrange.Children.Add(order);
+        arrange.Children.Add(SoundDesignControls.Label("REPEATS", 12));
+        repeats = new ComboBox { Width = 70 };
+        for (var r = 1; r <= 8; r++) repeats.Items.Add(r);
+        repeats.SelectedItem = document.Repeats;
+        arrange.Children.Add(repeats);
+        arrange.Children.Add(SoundDesignControls.Label("SWING", 12));
+        swing = new Slider { Minimum = 0, Maximum = .6, Value = document.Swing, Width = 180 };
+        arrange.Children.Add(swing);
+        root.Children.Add(arrange);
+        var presets = new WrapPanel();
+        foreach (var name in new[] { "Four on the floor", "Half-time", "Broken beat", "Clear" }) { var preset = name; presets.Children.Add(B(preset, () => Preset(preset))); }
+        root.Children.Add(presets);
+        status = SoundDesignControls.Label("", 12);
+        var actions = new WrapPanel();
+        actions.Children.Add(B("Copy bank", Copy));
+        actions.Children.Add(B("Paste bank", Paste));
+        actions.Children.Add(B("Chop a sample onto pads", Chop));
+        var play = new Button { Content = "▶ Hear beat" };
+        play.Click += async (_, _) =>
+        {
+            try
+            {
+                audio.StopPlayback();
+                var pattern = Pattern;
+                if (pattern.Notes.Count == 0) throw new InvalidOperationException("Turn on a step first.");
+                var file = Path.Combine(studio.SessionMediaFolder, $"Beat-preview-{Guid.NewGuid():N}.wav");
+                await Task.Run(() => MidiStudio.Render(pattern, bpm, file));
+                // Audio is disposed when the window closes, so a render that finishes later must not play.
+                if (windowClosed) return;
+                var track = new AudioTrack { File = file }; AudioFiles.Inspect(track);
+                await audio.PlayAsync(new Session { Bpm = bpm, Tracks = [track] }, 0, -1);
+            }
+            catch (Exception exception) { status.Text = exception.Message; }
+        };
+        actions.Children.Add(play);
+        actions.Children.Add(B("■ Stop", StopAudio));
+        actions.Children.Add(B("Keep beat", SaveAndClose));
+        var cancel = new Button { Content = "Cancel", IsCancel = true }; actions.Children.Add(cancel);
+        root.Children.Add(actions);
+        root.Children.Add(status);
+        base.Closed += Closed;
+        Paint();
+        StudioChrome.Apply(this, new ScrollViewer { Content = root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }, owner.CinematicMotionMode);
+    }
     public MidiPattern Pattern
     {
         get

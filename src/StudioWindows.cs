@@ -32,7 +32,69 @@ public sealed class StudioSettingsWindow : Window
     private readonly ComboBox scale;
     private readonly Slider strength;
     private readonly Slider retune;
-    public StudioSettingsWindow(MainWindow owner, Session session, bool monitorOn, bool tuneOn, bool takeOn, bool loopOn, bool snapOn, PitchSettings? live, bool useAsio, string asioDriver, int inputChannel, bool rackOn, TrackEffects? rack, LivePluginSettings? plugins) => throw new NotImplementedException("StudioSettingsWindow's constructor is not written yet.");
+    public StudioSettingsWindow(MainWindow owner, Session session, bool monitorOn, bool tuneOn, bool takeOn, bool loopOn, bool snapOn, PitchSettings? live, bool useAsio, string asioDriver, int inputChannel, bool monitorRack, TrackEffects? rack, LivePluginSettings? plugins)
+    {
+        live ??= new PitchSettings(); rackSettings = NativeRack.Copy(rack ?? NativeRack.Preset("Clean vocal")); MonitorPlugins = (plugins ?? new()).Copy();
+        if (owner.IsLoaded) Owner = owner;
+        Resources.MergedDictionaries.Add(owner.Resources);
+        Title = "SETUP / RECORDING & MONITORING"; Width = 900; Height = 820; MinHeight = 600; WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        var panel = new StackPanel { Margin = new Thickness(28) };
+        panel.Children.Add(SoundDesignControls.Label("VALVALIN / STUDIO SETUP", 28));
+        CheckBox Box(string text, bool value) { var box = new CheckBox { Content = text, IsChecked = value, Margin = new Thickness(0, 6, 0, 6) }; panel.Children.Add(box); return box; }
+        TextBox Field(string label, string value) { panel.Children.Add(SoundDesignControls.Label(label, 12)); var box = new TextBox { Text = value, Width = 160, HorizontalAlignment = HorizontalAlignment.Left }; panel.Children.Add(box); return box; }
+        panel.Children.Add(SoundDesignControls.Label("RECORDING", 16));
+        take = Box("Record as a new take on the selected lane", takeOn);
+        offset = Field("Recording latency offset (ms, −2000 to 2000)", session.RecordingOffsetMs.ToString(CultureInfo.InvariantCulture));
+        var noise = new Random(731); var burst = Enumerable.Range(0, 4800).Select(_ => (float)(noise.NextDouble() * 1.2 - .6)).ToArray();
+        var calibration = new WrapPanel();
+        var export = new Button { Content = "Save calibration burst…" };
+        export.Click += (_, _) => { var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "WAV|*.wav", FileName = "VALVALIN calibration burst.wav" }; if (dialog.ShowDialog(this) == true) new ClipAudio(burst, 48000, 1).Write(dialog.FileName); };
+        var measure = new Button { Content = "Measure from loopback recording…" };
+        var result = SoundDesignControls.Label("Play the burst from the start while recording it back through a cable, then measure that recording.", 11);
+        // The capture is read at 48 kHz for up to five seconds; the lag of the best match becomes
+        // the offset.
+        measure.Click += (_, _) => { try { var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "WAV|*.wav" }; if (dialog.ShowDialog(this) != true) return; double ms = LatencyCalibration.Estimate(burst, wu(dialog.FileName, 5), 48000, 48000); offset.Text = ms.ToString("0.###", CultureInfo.InvariantCulture); result.Text = $"Measured {ms:0.0} ms of round-trip latency."; } catch (Exception exception) { result.Text = exception.Message; } };
+        calibration.Children.Add(export); calibration.Children.Add(measure); panel.Children.Add(calibration); panel.Children.Add(result);
+        asio = Box("Use an ASIO driver for recording and playback", useAsio);
+        drivers = new ComboBox { Width = 320, HorizontalAlignment = HorizontalAlignment.Left };
+        try { foreach (string name in NAudio.Wave.AsioOut.GetDriverNames()) drivers.Items.Add(name); } catch (Exception) { }
+        if (asioDriver != "" && !drivers.Items.Contains(asioDriver)) drivers.Items.Add(asioDriver);
+        drivers.SelectedItem = asioDriver == "" && drivers.Items.Count > 0 ? drivers.Items[0] : asioDriver;
+        panel.Children.Add(drivers);
+        channel = Field("ASIO input channel", (inputChannel + 1).ToString(CultureInfo.InvariantCulture));
+        panel.Children.Add(SoundDesignControls.Label("MONITORING", 16));
+        monitor = Box("Hear the input while recording", monitorOn);
+        rackOn = Box("Monitor through the original rack", monitorRack);
+        var rackButton = new Button { Content = "Edit monitor rack…", HorizontalAlignment = HorizontalAlignment.Left };
+        rackButton.Click += (_, _) => { var clip = new AudioTrack { Name = "Monitor", Effects = rackSettings }; var editor = new NativeRackWindow(owner, session, clip); if (editor.ShowDialog() == true) rackSettings = editor.Effects; };
+        panel.Children.Add(rackButton);
+        var chainButton = new Button { Content = "Edit monitor VST3 chain…", HorizontalAlignment = HorizontalAlignment.Left };
+        chainButton.Click += (_, _) => { var chain = new LiveChainWindow(owner, MonitorPlugins, this); if (chain.ShowDialog() == true) MonitorPlugins = chain.Settings.Copy(); };
+        panel.Children.Add(chainButton);
+        tune = Box("Tune the monitored voice", tuneOn);
+        var tuning = new WrapPanel();
+        panel.Children.Add(tuning);
+        root = new ComboBox { Width = 80 }; foreach (string note in MusicAnalysis.Notes) root.Items.Add(note); root.SelectedIndex = live.Root;
+        scale = new ComboBox { Width = 120 }; foreach (string name in new[] { "Chromatic", "Major", "Minor" }) scale.Items.Add(name); scale.SelectedItem = live.Scale;
+        tuning.Children.Add(SoundDesignControls.Label("KEY", 12)); tuning.Children.Add(root); tuning.Children.Add(scale);
+        strength = new Slider { Minimum = 0, Maximum = 1, Value = live.Strength, Width = 200 };
+        retune = new Slider { Minimum = 0, Maximum = 500, Value = live.RetuneMs, Width = 200 };
+        tuning.Children.Add(SoundDesignControls.Label("STRENGTH", 12)); tuning.Children.Add(strength);
+        tuning.Children.Add(SoundDesignControls.Label("RETUNE MS", 12)); tuning.Children.Add(retune);
+        panel.Children.Add(SoundDesignControls.Label("TIMELINE", 16));
+        snap = Box("Snap edits to the beat grid", snapOn);
+        loop = Box("Loop playback between the loop points", loopOn);
+        start = Field("Loop start (s)", session.LoopStart.ToString(CultureInfo.InvariantCulture));
+        end = Field("Loop end (s)", session.LoopEnd.ToString(CultureInfo.InvariantCulture));
+        var status = SoundDesignControls.Label("", 12); panel.Children.Add(status);
+        var actions = new WrapPanel();
+        var keep = StudioDialog.Button("Keep settings", true);
+        // The getters parse the text fields, so a bad number stops here with its message.
+        keep.Click += (_, _) => { try { if (!double.IsFinite(Offset) || Math.Abs(Offset) > 2000 || !double.IsFinite(LoopStart) || LoopStart < 0 || LoopEnd <= LoopStart) throw new FormatException("Check the offset and loop times."); if (UseAsio && (AsioDriver == "" || InputChannel is < 0 or > 127)) throw new FormatException("Choose an ASIO driver and an input channel from 1 to 128."); ValvalinPitchEngine.ValidateSettings(LiveSettings); DialogResult = true; } catch (Exception exception) { status.Text = exception.Message; } };
+        actions.Children.Add(keep); actions.Children.Add(StudioDialog.Button("Cancel", false, result: false));
+        panel.Children.Add(actions);
+        StudioChrome.Apply(this, new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }, owner.CinematicMotionMode);
+    }
     public bool UseAsio => asio.IsChecked == true;
     public string AsioDriver => drivers.SelectedItem?.ToString() ?? "";
     /// <summary>
