@@ -46,10 +46,9 @@ public sealed class LivePluginSettings
         {
             if (slot == null || string.IsNullOrEmpty(slot.Module) || slot.Module.Length > 32768 || !slot.Module.EndsWith(".vst3", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Invalid live plugin module.");
             PluginState.Validate(slot.StateBase64);
-            if (slot.Parameters == null || slot.Parameters.Count > 16384 || slot.Parameters.Values.Any(v => !double.IsFinite(v) || v < 0 || v > 1) ||
-                slot.Automation == null || slot.Automation.Count > 16384 || slot.Automation.Values.Any(points => points == null || points.Count > 4096 ||
-                    points.Any(p => p == null || !double.IsFinite(p.Seconds) || p.Seconds < 0 || !double.IsFinite(p.Value) || p.Value < 0 || p.Value > 1)))
+            if (slot.Parameters == null || slot.Parameters.Count > 16384 || slot.Parameters.Values.Any(v => !double.IsFinite(v) || v < 0 || v > 1) || slot.Automation == null || slot.Automation.Count > 16384)
                 throw new InvalidDataException("Invalid live plugin parameters.");
+            foreach (var lane in slot.Automation.Values) Automation.Validate(lane, 0, 1);
         }
     }
 }
