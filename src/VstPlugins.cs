@@ -100,7 +100,9 @@ public static class VstPlugins
             }
             else
             {
-                var clip = SignalResampling.ToRate(ClipAudio.Load(new AudioTrack { File = job.Input, SourceIn = job.SourceIn, SourceOut = job.SourceOut }), 48000);
+                var sourceClip = new AudioTrack { File = job.Input, SourceIn = job.SourceIn, SourceOut = job.SourceOut };
+                if (sourceClip.SourceOut <= 0) AudioFiles.Inspect(sourceClip);
+                var clip = SignalResampling.ToRate(ClipAudio.Load(sourceClip), 48000);
                 frames = clip.Frames; source = new float[frames * 2];
                 for (int i = 0; i < frames; i++)
                 {
