@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
 {
     Session session = new();
     string projectPath = "", mediaFolder = "";
-    bool dirty, closeConfirmed, previewClosing, focusMode;
+    bool dirty, closeConfirmed, previewClosing, closing;
     readonly Stack<string> undo = new();
     readonly StudioPreferences preferences = StudioPreferences.Read();
     readonly AudioEngine engine = new();
@@ -46,11 +46,11 @@ public sealed partial class MainWindow : Window
     {
         Title = "VALVALIN"; Width = 1280; Height = 800; MinWidth = 960; MinHeight = 620;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        Resources.Add(typeof(Button), Style(typeof(Button), (Control.PaddingProperty, new Thickness(12, 6, 12, 6)), (FrameworkElement.MarginProperty, new Thickness(0, 4, 8, 4))));
-        Resources.Add(typeof(ToggleButton), Style(typeof(ToggleButton), (Control.PaddingProperty, new Thickness(12, 6, 12, 6)), (FrameworkElement.MarginProperty, new Thickness(0, 4, 8, 4))));
-        Resources.Add(typeof(TextBox), Style(typeof(TextBox), (Control.PaddingProperty, new Thickness(6, 4, 6, 4)), (FrameworkElement.MarginProperty, new Thickness(0, 2, 8, 6))));
-        Resources.Add(typeof(ComboBox), Style(typeof(ComboBox), (FrameworkElement.MarginProperty, new Thickness(0, 2, 8, 6))));
-        Resources.Add(typeof(CheckBox), Style(typeof(CheckBox), (Control.ForegroundProperty, Brushes.LightCyan)));
+        Resources.Add(typeof(Button), Styled(typeof(Button), (Control.PaddingProperty, new Thickness(12, 6, 12, 6)), (FrameworkElement.MarginProperty, new Thickness(0, 4, 8, 4))));
+        Resources.Add(typeof(ToggleButton), Styled(typeof(ToggleButton), (Control.PaddingProperty, new Thickness(12, 6, 12, 6)), (FrameworkElement.MarginProperty, new Thickness(0, 4, 8, 4))));
+        Resources.Add(typeof(TextBox), Styled(typeof(TextBox), (Control.PaddingProperty, new Thickness(6, 4, 6, 4)), (FrameworkElement.MarginProperty, new Thickness(0, 2, 8, 6))));
+        Resources.Add(typeof(ComboBox), Styled(typeof(ComboBox), (FrameworkElement.MarginProperty, new Thickness(0, 2, 8, 6))));
+        Resources.Add(typeof(CheckBox), Styled(typeof(CheckBox), (Control.ForegroundProperty, Brushes.LightCyan)));
         timeline.Session = session; timeline.SnapEnabled = true; timeline.MinHeight = 420;
         timeline.EditingAvailable = () => !recording; timeline.ClipboardAvailable = () => clipboard != null;
         timeline.Seek += seconds => { Move(seconds); if (engine.Playing) _ = Play(); };
@@ -65,12 +65,12 @@ public sealed partial class MainWindow : Window
         backdrop.SetScene(Title); backdrop.SetMotionMode(CinematicMotionMode); backdrop.SetTempo(session.Bpm, preferences.BeatSync);
         timer.Tick += (_, _) => Tick();
         Loaded += (_, _) => Started();
-        Closing += (_, e) => { if (closeConfirmed || previewClosing) return; e.Cancel = true; if (!stopping) Dispatcher.InvokeAsync(SafeCloseAsync); };
+        Closing += (_, e) => { if (closeConfirmed || previewClosing) return; e.Cancel = true; if (!closing) Dispatcher.InvokeAsync(SafeCloseAsync); };
         Closed += (_, _) => { timer.Stop(); updates?.Dispose(); engine.Dispose(); };
         StudioChrome.Apply(this, stage, CinematicMotionMode);
     }
 
-    static Style Style(Type type, params (DependencyProperty Property, object Value)[] setters)
+    static Style Styled(Type type, params (DependencyProperty Property, object Value)[] setters)
     {
         var style = new Style(type);
         foreach (var (property, value) in setters) style.Setters.Add(new Setter(property, value));
@@ -267,7 +267,6 @@ public sealed partial class MainWindow : Window
 
     void SetFocus(bool on)
     {
-        focusMode = on;
         studio.Visibility = on ? Visibility.Collapsed : Visibility.Visible;
         focusPanel.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -391,7 +390,7 @@ public sealed partial class MainWindow : Window
         if (recording || !Discard()) return Task.CompletedTask;
         Directory.CreateDirectory(ResumeFolder);
         var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "VALVALIN project|*.valvalin", InitialDirectory = ResumeFolder };
-        if (dialog.ShowDialog(this) == true) { Open(dialog.FileName); projectPath = ""; dirty = true; }
+        if (dialog.ShowDialog(this) == true) { Open(dialog.FileName); projectPath = ""; Changed(); }
         return Task.CompletedTask;
     }
 
@@ -418,21 +417,21 @@ public sealed partial class MainWindow : Window
     public void ClosePreview() { previewClosing = true; Close(); }
 
     /// <summary>
-    /// Asks before unsaved work is lost, stops playback and recording (the take is kept), installs
-    /// a ready update, saves the preferences, then closes.
+    /// Ends a running take (it joins the session), asks before unsaved work is lost, stops
+    /// playback, installs a ready update, saves the preferences, then closes.
     /// </summary>
     async Task SafeCloseAsync()
     {
-        if (!Discard()) return;
-        stopping = true;
+        closing = true;
         try
         {
+            if (recording) { try { await FinishRecording(); } catch (Exception exception) { status.Text = exception.Message; } }
+            if (!Discard()) return;
             engine.StopPlayback();
-            if (recording) { try { await engine.StopRecordingAsync().WaitAsync(TimeSpan.FromSeconds(2)); } catch (Exception) { } recording = false; }
             if (updates != null) { try { await updates.ApplyOnSafeCloseAsync().WaitAsync(TimeSpan.FromSeconds(1.5)); } catch (Exception) { } }
             try { preferences.Save(); } catch (IOException) { }
         }
-        finally { stopping = false; }
+        finally { closing = false; }
         closeConfirmed = true; Close();
     }
 
