@@ -46,7 +46,7 @@ public sealed class LivePluginChain : IDisposable
                 throw new IOException("The plugin worker ended before it started.");
         }
         catch (Exception exception) { Fail(exception.Message); return; }
-        if (Exchange(1, w => w.Write(JsonSerializer.Serialize(settings)), Startup) is { } reply) LatencySamples = reply.ReadInt32();
+        if (Exchange(1, w => { w.Write(JsonSerializer.Serialize(settings)); w.Write(settings.Bpm); }, Startup) is { } reply) LatencySamples = reply.ReadInt32();
     }
 
     /// <summary>Processes interleaved stereo in place; the optional key goes to the sidechain slot.</summary>
@@ -141,7 +141,7 @@ public static class LivePluginWorker
                     if (command == 1)
                     {
                         var settings = JsonSerializer.Deserialize<LivePluginSettings>(request.ReadString()) ?? throw new InvalidDataException("Invalid plugin chain.");
-                        settings.Validate();
+                        settings.Validate(); settings.Bpm = request.ReadDouble();
                         int latency = 0;
                         for (int i = 0; i < settings.Slots.Count; i++)
                         {
