@@ -155,7 +155,7 @@ public class CoreJobTests
     }
 
     [Fact]
-    public void AnalysisFindsKeyPhrasesAndPitch()
+    public void AnalysisFindsPhrasesPitchAndPeak()
     {
         float[] phrase = TestAudio.Sine(440, 48000).Concat(new float[48000]).Concat(TestAudio.Sine(523.25, 48000)).ToArray();
         var report = MusicAnalysis.Analyze(new ClipAudio(phrase, 48000, 1));
