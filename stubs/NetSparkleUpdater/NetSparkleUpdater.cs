@@ -1,7 +1,7 @@
 // Stand-in for the NetSparkleUpdater library (not served by any registry here): only the members
 // that SoftwareUpdates calls, written from those callers. It reads an appcast feed, downloads the
-// newest signed item with progress, checks its Ed25519 signature (BouncyCastle) and starts the
-// installer, raising the events SoftwareUpdates subscribes to.
+// newest signed item with progress, checks its Ed25519 signature (BouncyCastle) and, once this program
+// has exited, runs the installer, raising the events SoftwareUpdates subscribes to.
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Xml.Linq;
@@ -151,15 +151,15 @@ namespace NetSparkleUpdater
 
         public void CancelFileDownload() => downloading?.Cancel();
 
-        /// <summary>Starts the installer (then the program again when asked) and asks the application to close.</summary>
+        /// <summary>Starts a hidden command that waits for this program to exit, then runs the installer (and the program again when asked), and asks the application to close.</summary>
         public Task InstallUpdate(AppCastItem item, string path)
         {
             var exiting = new CancelEventArgs(); PreparingToExit?.Invoke(this, exiting);
             if (exiting.Cancel) { InstallUpdateFailed?.Invoke(InstallUpdateFailureReason.CancelledByApplication, path); return Task.CompletedTask; }
-            string restart = Path.Combine(RestartExecutablePath, RestartExecutableName);
-            var start = RelaunchAfterUpdate
-                ? new ProcessStartInfo("cmd.exe", $"/c \"\"{path}\" {CustomInstallerArguments} & start \"\" \"{restart}\" {RelaunchAfterUpdateCommandSuffix}\"") { CreateNoWindow = true }
-                : new ProcessStartInfo(path, CustomInstallerArguments);
+            static string Run(string file, string arguments, bool wait) => $"Start-Process -FilePath '{file.Replace("'", "''")}'" + (arguments.Length > 0 ? $" -ArgumentList '{arguments.Replace("'", "''")}'" : "") + (wait ? " -Wait" : "");
+            string script = $"Wait-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue; " + Run(path, CustomInstallerArguments, true)
+                + (RelaunchAfterUpdate ? "; " + Run(Path.Combine(RestartExecutablePath, RestartExecutableName), RelaunchAfterUpdateCommandSuffix, false) : "");
+            var start = new ProcessStartInfo("powershell.exe") { ArgumentList = { "-NoProfile", "-NonInteractive", "-WindowStyle", "Hidden", "-Command", script }, CreateNoWindow = true, UseShellExecute = false };
             try { if (Process.Start(start) == null) throw new InvalidOperationException(); }
             catch (Exception exception) when (exception is InvalidOperationException or Win32Exception or FileNotFoundException)
             { InstallUpdateFailed?.Invoke(InstallUpdateFailureReason.CouldNotStartInstaller, path); return Task.CompletedTask; }
