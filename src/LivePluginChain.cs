@@ -132,8 +132,8 @@ public static class LivePluginWorker
             while (true)
             {
                 try { pipe.ReadExactly(size); } catch (EndOfStreamException) { return; }
-                var request = new BinaryReader(new MemoryStream(new byte[BitConverter.ToInt32(size)]));
-                pipe.ReadExactly(((MemoryStream)request.BaseStream).GetBuffer());
+                var body = new byte[BitConverter.ToInt32(size)]; pipe.ReadExactly(body);
+                var request = new BinaryReader(new MemoryStream(body));
                 byte command = request.ReadByte();
                 if (command == 0) { Answer(pipe, w => { }); return; }
                 try

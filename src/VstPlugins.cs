@@ -155,7 +155,7 @@ public static class VstVerification
         string tone = Path.Combine(folder, "vst-source.wav"), rendered = Path.Combine(folder, "vst-render.wav");
         new ClipAudio(Enumerable.Range(0, 48000).Select(i => (float)(.2 * Math.Sin(2 * Math.PI * 440 * i / 48000.0))).ToArray(), 48000, 1).Write(tone);
         await VstPlugins.RunIsolatedAsync(new PluginJob { Module = module, Input = tone, SourceOut = 1, Output = rendered }, folder);
-        var audio = ClipAudio.Load(new AudioTrack { File = rendered, SourceOut = 2 });
+        var audio = ClipAudio.Load(NextStudioVerification.AudioTrack(rendered));
         Check(audio.Frames is >= 48000 and <= 96000 && audio.Samples.All(float.IsFinite), "Rendered audio keeps the source length, a bounded tail and finite samples");
         using (var chain = new LivePluginChain(new LivePluginSettings { Slots = [new LivePluginSlot { Module = module }] }, true))
         {

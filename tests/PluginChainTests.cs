@@ -1,3 +1,6 @@
+using System.IO.Pipes;
+using System.Text;
+using System.Text.Json;
 using Valvalin;
 using Xunit;
 
@@ -16,6 +19,25 @@ public class PluginChainTests
         Assert.NotNull(chain.Error);
         Assert.Equal(0, chain.LatencySamples);
         Assert.Equal(original, block);
+    }
+
+    [Fact]
+    public void TheChainWorkerAnswersARequestItCannotServeWithItsReason()
+    {
+        string name = "valvalin-test-" + Guid.NewGuid().ToString("N");
+        using var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var worker = Task.Run(() => LivePluginWorker.Run(name));
+        pipe.WaitForConnection();
+        var request = new MemoryStream();
+        using (var writer = new BinaryWriter(request, Encoding.UTF8, true))
+        { writer.Write(0); writer.Write((byte)1); writer.Write(JsonSerializer.Serialize(Chain(Path.Combine(TestAudio.Folder(), "Missing.vst3")))); writer.Write(120.0); writer.Seek(0, SeekOrigin.Begin); writer.Write((int)request.Length - 4); }
+        pipe.Write(request.ToArray());
+        var reply = new BinaryReader(pipe, Encoding.UTF8, true);
+        reply.ReadInt32();
+        Assert.False(reply.ReadBoolean());
+        Assert.Equal("Choose an installed VST3 plugin.", reply.ReadString());
+        pipe.Disconnect();
+        Assert.True(worker.Wait(5000));
     }
 
     [Fact]
