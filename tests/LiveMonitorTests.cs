@@ -41,6 +41,19 @@ public class LiveMonitorRuleTests
     }
 
     [Fact]
+    public void TunedMonitorHoldsItsLevelAndPitchOnAHeldDetunedNote()
+    {
+        float[] note = TestAudio.Sine(432, 48000 * 2), tuned = new float[note.Length];
+        new LivePitch(new PitchSettings(Strength: 1)).Process(note, tuned);
+        double input = .3 / Math.Sqrt(2);
+        var levels = Enumerable.Range(10, 30).Select(w => Math.Sqrt(tuned.Skip(w * 2400).Take(2400).Average(v => (double)v * v))).ToArray();
+        Assert.All(levels, level => Assert.InRange(20 * Math.Log10(level / input), -3, 1));
+        var pitches = MusicAnalysis.PitchTrack(tuned, 48000).Where(p => p.Seconds is > .5 and < 1.9).Select(p => TestAudio.Cents(p.Hertz, 440)).ToArray();
+        Assert.NotEmpty(pitches);
+        Assert.All(pitches, cents => Assert.InRange(cents, -5, 5));
+    }
+
+    [Fact]
     public void CalibrationRefusesACaptureWithoutTheBurst()
     {
         var random = new Random(3);
