@@ -59,12 +59,17 @@ public static class BeatWarp
         if (!double.IsFinite(originalBpm) || originalBpm is < 20 or > 400) throw new InvalidDataException("Enter the source beat tempo from 20 to 400 BPM.");
         double beats = source.Seconds * originalBpm / 60, end = startBeat + beats;
         List<WarpAnchor> anchors = [new(0, 0)];
-        // Only tempo lines strictly inside the clip become anchors, because the two endpoints are
-        // added separately and equal anchors would fail validation.
-        foreach (TempoPoint line in target.TempoMap.Where(p => p.Beat > startBeat && p.Beat < end)) anchors.Add(new((line.Beat - startBeat) * 60 / originalBpm, line.Beat - startBeat));
+        // Only tempo lines inside the clip become anchors, because the two endpoints are added
+        // separately and equal anchors would fail validation.
+        anchors.AddRange(target.TempoMap.Where(p => p.Beat > startBeat && p.Beat < end).Select(line => new WarpAnchor((line.Beat - startBeat) * 60 / originalBpm, line.Beat - startBeat)).Where(a => Inside(source, a.SourceSeconds)));
         anchors.Add(new(source.Seconds, beats));
         return anchors;
     }
+    /// <summary>
+    /// A tempo line closer to a clip's edge than the smallest region (32 frames) is that edge: a
+    /// clip whose length was rounded to whole frames ends a fraction of a frame past its last beat.
+    /// </summary>
+    static bool Inside(ClipAudio source, double seconds) => seconds * source.Rate >= 32 && (source.Seconds - seconds) * source.Rate >= 32;
     public static Session Retempo(Session original, List<TempoPoint> map, string folder, bool align, CancellationToken cancel = default)
     {
         SongTempo.Validate(map); Session copy = ProjectStore.Clone(original); copy.TempoMap = [.. map];
@@ -77,7 +82,7 @@ public static class BeatWarp
             ClipAudio source = ClipAudio.Load(clip, 600); List<WarpAnchor> anchors = [new(0, 0)];
             // Tempo lines from both maps become anchors, so each region is one where both tempos
             // stay constant; Distinct removes beats the maps share.
-            foreach (double beat in original.TempoMap.Select(p => p.Beat).Concat(map.Select(p => p.Beat)).Where(b => b > firstBeat && b < lastBeat).Distinct().Order()) anchors.Add(new(SongTempo.Seconds(original, beat) - oldPosition, beat - firstBeat));
+            anchors.AddRange(original.TempoMap.Select(p => p.Beat).Concat(map.Select(p => p.Beat)).Where(b => b > firstBeat && b < lastBeat).Distinct().Order().Select(beat => new WarpAnchor(SongTempo.Seconds(original, beat) - oldPosition, beat - firstBeat)).Where(a => Inside(source, a.SourceSeconds)));
             anchors.Add(new(source.Seconds, lastBeat - firstBeat));
             ClipAudio rendered = Render(source, anchors, firstBeat, copy, cancel); string file = Path.Combine(folder, "Tempo-" + Guid.NewGuid().ToString("N") + ".wav"); rendered.Write(file);
             // The old files are retained before the clip points at the new render, and the trim is

@@ -200,7 +200,7 @@ public sealed partial class MainWindow
         preferences.LivePitch = setup.LiveSettings; preferences.UseAsio = setup.UseAsio; preferences.AsioDriver = setup.AsioDriver; preferences.AsioInputChannel = Math.Max(0, setup.InputChannel);
         preferences.MonitorRack = setup.MonitorRack; preferences.LiveRack = setup.LiveRack; preferences.MonitorPlugins = setup.MonitorPlugins;
         preferences.Save();
-        loop.IsChecked = setup.Loop; timeline.SnapEnabled = setup.Snap; timeline.ShowLoop = setup.Loop;
+        loop.IsChecked = setup.Loop; timeline.SnapEnabled = setup.Snap; timeline.ShowLoop = setup.Loop; timeline.InvalidateVisual();
         if (setup.Offset != session.RecordingOffsetMs || setup.LoopStart != session.LoopStart || setup.LoopEnd != session.LoopEnd)
             Edit(() => { session.RecordingOffsetMs = setup.Offset; session.LoopStart = setup.LoopStart; session.LoopEnd = setup.LoopEnd; });
         status.Text = "Setup kept."; return Task.CompletedTask;

@@ -114,7 +114,8 @@ public sealed partial class MainWindow : Window
         var transport = new WrapPanel { Margin = new Thickness(12, 6, 12, 6) };
         play.Click += (_, _) => Tool(() => engine.Playing ? Stop() : Play());
         record.Click += (_, _) => Tool(() => recording ? FinishRecording() : StartRecording());
-        loop.Click += (_, _) => { timeline.ShowLoop = loop.IsChecked == true; timeline.InvalidateVisual(); };
+        // The engine keeps the stream it started with, so playback restarts at the playhead in the new mode.
+        loop.Click += (_, _) => { timeline.ShowLoop = loop.IsChecked == true; timeline.InvalidateVisual(); if (engine.Playing) Tool(Play); };
         var marker = new Button { Content = "◆ Marker (M)" }; marker.Click += (_, _) => Tool(AddMarker);
         transport.Children.Add(play); transport.Children.Add(record); transport.Children.Add(loop); transport.Children.Add(marker);
         transport.Children.Add(clock); transport.Children.Add(SoundDesignControls.Label("  INPUT", 11)); transport.Children.Add(inputs);
@@ -211,7 +212,7 @@ public sealed partial class MainWindow : Window
     {
         if (recording) return;
         await Stop();
-        recordingFile = Path.Combine(SessionMediaFolder, "Take-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".wav");
+        recordingFile = Path.Combine(SessionMediaFolder, "Take-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..8] + ".wav");
         // The preferences name what the engine calls MonitorEnabled, MonitorPitch and MonitorEffects.
         engine.MonitorEnabled = preferences.Monitor; engine.MonitorPitch = preferences.TuneMonitor ? preferences.LivePitch : null;
         engine.MonitorEffects = preferences.MonitorRack ? preferences.LiveRack : null; engine.MonitorPlugins = preferences.MonitorPlugins;
@@ -280,7 +281,7 @@ public sealed partial class MainWindow : Window
         status.Text = $"Marker added at {Time(timeline.Playhead)}. Edit → Markers names it."; return Task.CompletedTask;
     }
 
-    Task ClipCommand(string command, AudioTrack? clip, double time)
+    Task ClipCommand(string command, AudioTrack? clip, double time, string? lane = null)
     {
         switch (command)
         {
@@ -290,7 +291,9 @@ public sealed partial class MainWindow : Window
             case "beat": return BeatTool(clip ?? Selected());
         }
         Remember();
-        if (!TimelineEdits.Apply(session, command, clip, time, timeline.ContextLane, ref clipboard)) { undo.Pop(); status.Text = command == "copy" ? "Clip copied." : status.Text; return Task.CompletedTask; }
+        bool changed;
+        try { changed = TimelineEdits.Apply(session, command, clip, time, lane ?? timeline.ContextLane, ref clipboard); } catch { undo.Pop(); throw; }
+        if (!changed) { undo.Pop(); status.Text = command == "copy" ? "Clip copied." : status.Text; return Task.CompletedTask; }
         if (command is "cut" or "delete" && clip?.Id == timeline.SelectedId) timeline.SelectedId = "";
         Changed(); return Task.CompletedTask;
     }
@@ -313,7 +316,7 @@ public sealed partial class MainWindow : Window
             (Key.C, true) when clip != null => () => Tool(() => ClipCommand("copy", clip, timeline.Playhead)),
             (Key.X, true) when clip != null => () => Tool(() => ClipCommand("cut", clip, timeline.Playhead)),
             (Key.D, true) when clip != null => () => Tool(() => ClipCommand("duplicate", clip, timeline.Playhead)),
-            (Key.V, true) => () => Tool(() => ClipCommand("paste", null, timeline.Playhead)),
+            (Key.V, true) => () => Tool(() => ClipCommand("paste", null, timeline.Playhead, "")),
             (Key.Delete, false) when clip != null => () => Tool(() => ClipCommand("delete", clip, timeline.Playhead)),
             _ => null
         };
@@ -378,9 +381,10 @@ public sealed partial class MainWindow : Window
 
     async Task RecoverTakes()
     {
+        if (recording) throw new InvalidOperationException("Stop recording first.");
         var vault = new RecordingRecoveryWindow(this, RecordingJournal.Pending());
         if (vault.ShowDialog() != true) return;
-        foreach (string file in vault.Recovered) await Import(file, "Recovered · " + Path.GetFileNameWithoutExtension(file));
+        foreach (var (take, file) in vault.Recovered) { await Import(file, "Recovered · " + Path.GetFileNameWithoutExtension(file)); RecordingJournal.Forget(take); }
     }
 
     static string ResumeFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ixbenex", "VALVALIN", "Updates", "Resume");

@@ -59,7 +59,7 @@ public sealed class NativeRackWindow : Window
 
     async Task Preview()
     {
-        var clip = ClipEdits.Copy(track); clip.Effects = NativeRack.Copy(Effects); clip.Position = 0; clip.Mute = clip.Solo = false;
+        var clip = ClipEdits.Copy(track); clip.Effects = NativeRack.Copy(Effects); clip.Position = 0; clip.Mute = clip.Solo = false; clip.TakeActive = true; clip.OutputBus = ""; clip.Sends = [];
         await audition.PlayAsync(new Session { Bpm = session.Bpm, Tracks = [clip] }, 0, -1);
     }
 

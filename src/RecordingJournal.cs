@@ -25,10 +25,12 @@ public sealed class RecordingJournal
     {
         start = new RecordingCheckpoint(Path.GetFullPath(wav), rate, channels, bits, isFloat, 0, DateTime.UtcNow);
         Directory.CreateDirectory(Folder);
-        path = Path.Combine(Folder, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(start.File.ToUpperInvariant())))[..24] + ".journal");
+        path = JournalPath(start.File);
         stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
         Checkpoint(0);
     }
+
+    static string JournalPath(string wav) => Path.Combine(Folder, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(wav).ToUpperInvariant())))[..24] + ".journal");
 
     /// <summary>One small overwrite of the side file; called after each block reaches the WAV.</summary>
     public void Checkpoint(long dataBytes)
@@ -50,6 +52,9 @@ public sealed class RecordingJournal
             File.Delete(path);
         }
     }
+
+    /// <summary>A repaired take that has joined a session leaves the recovery list.</summary>
+    public static void Forget(string wav) => File.Delete(JournalPath(wav));
 
     public static IEnumerable<RecordingCheckpoint> Pending()
     {

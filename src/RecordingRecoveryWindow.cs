@@ -6,12 +6,12 @@ namespace Valvalin;
 
 /// <summary>
 /// Take Vault: the takes whose recording never finished. Repair writes a new WAV from each take's
-/// last checkpoint into the session's media folder and leaves the damaged file as it is; the
-/// studio imports Recovered after DialogResult is true.
+/// last checkpoint into the session's media folder and leaves the damaged file as it is; a repaired
+/// take leaves the list, and the studio imports Recovered after DialogResult is true.
 /// </summary>
 public sealed class RecordingRecoveryWindow : Window
 {
-    public List<string> Recovered { get; } = [];
+    public List<(string Take, string File)> Recovered { get; } = [];
 
     public RecordingRecoveryWindow(MainWindow owner, IEnumerable<RecordingCheckpoint> pending)
     {
@@ -35,9 +35,10 @@ public sealed class RecordingRecoveryWindow : Window
         {
             try
             {
-                if (list.SelectedIndex < 0) throw new InvalidOperationException("Select a take first.");
-                string file = RecordingJournal.RepairCopy(takes[list.SelectedIndex].File, owner.SessionMediaFolder);
-                Recovered.Add(file); status.Text = "Recovered " + Path.GetFileName(file) + ". Add it to the session, or repair another.";
+                int index = list.SelectedIndex;
+                if (index < 0) throw new InvalidOperationException("Select a take first.");
+                string file = RecordingJournal.RepairCopy(takes[index].File, owner.SessionMediaFolder);
+                Recovered.Add((takes[index].File, file)); takes.RemoveAt(index); list.Items.RemoveAt(index); list.SelectedIndex = takes.Count > 0 ? 0 : -1; repair.IsEnabled = takes.Count > 0; status.Text = "Recovered " + Path.GetFileName(file) + ". Add it to the session, or repair another.";
             }
             catch (Exception exception) { status.Text = exception.Message; }
         };

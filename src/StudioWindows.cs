@@ -47,10 +47,10 @@ public sealed class StudioSettingsWindow : Window
         offset = Field("Recording latency offset (ms, −2000 to 2000)", session.RecordingOffsetMs.ToString(CultureInfo.InvariantCulture));
         var noise = new Random(731); var burst = Enumerable.Range(0, 4800).Select(_ => (float)(noise.NextDouble() * 1.2 - .6)).ToArray();
         var calibration = new WrapPanel();
-        var export = new Button { Content = "Save calibration burst…" };
-        export.Click += (_, _) => { var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "WAV|*.wav", FileName = "VALVALIN calibration burst.wav" }; if (dialog.ShowDialog(this) == true) new ClipAudio(burst, 48000, 1).Write(dialog.FileName); };
-        var measure = new Button { Content = "Measure from loopback recording…" };
         var result = SoundDesignControls.Label("Play the burst from the start while recording it back through a cable, then measure that recording.", 11);
+        var export = new Button { Content = "Save calibration burst…" };
+        export.Click += (_, _) => { try { var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "WAV|*.wav", FileName = "VALVALIN calibration burst.wav" }; if (dialog.ShowDialog(this) == true) new ClipAudio(burst, 48000, 1).Write(dialog.FileName); } catch (Exception exception) { result.Text = exception.Message; } };
+        var measure = new Button { Content = "Measure from loopback recording…" };
         // The capture is read at 48 kHz for up to five seconds; the lag of the best match becomes
         // the offset.
         measure.Click += (_, _) => { try { var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "WAV|*.wav" }; if (dialog.ShowDialog(this) != true) return; double ms = LatencyCalibration.Estimate(burst, wu(dialog.FileName, 5), 48000, 48000); offset.Text = ms.ToString("0.###", CultureInfo.InvariantCulture); result.Text = $"Measured {ms:0.0} ms of round-trip latency."; } catch (Exception exception) { result.Text = exception.Message; } };

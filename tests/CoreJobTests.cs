@@ -192,4 +192,16 @@ public class CoreJobTests
         Assert.DoesNotContain(RecordingJournal.Pending(), c => c.File == take);
         Assert.Throws<InvalidDataException>(() => RecordingJournal.RepairCopy(take, folder));
     }
+
+    [Fact]
+    public void ARepairedTakeThatJoinedTheSessionLeavesTheRecoveryList()
+    {
+        string folder = TestAudio.Folder(), repaired = Path.Combine(folder, "repaired.wav"), other = Path.Combine(folder, "other.wav");
+        File.WriteAllBytes(repaired, []); File.WriteAllBytes(other, []);
+        new RecordingJournal(repaired, 48000, 1, 16, false); new RecordingJournal(other, 48000, 1, 16, false);
+        RecordingJournal.Forget(Path.Combine(folder, ".", "repaired.wav"));
+        Assert.DoesNotContain(RecordingJournal.Pending(), c => c.File == repaired);
+        Assert.Contains(RecordingJournal.Pending(), c => c.File == other);
+        RecordingJournal.Forget(other);
+    }
 }

@@ -52,4 +52,15 @@ public class TimelineEditTests
         Assert.False(TimelineEdits.Apply(session, "paste", null, 0, "", ref clipboard));
         Assert.Single(session.Tracks);
     }
+
+    [Fact]
+    public void ATempoLineOnASectionBoundaryRetimesTheSong()
+    {
+        string folder = TestAudio.Folder();
+        var song = SongStarter.Create(SongStarter.Styles[0], folder, 92, 9, true);
+        var retimed = BeatWarp.Retempo(song, [new TempoPoint(0, 92), new TempoPoint(16, 100)], folder, true);
+        int chorus = song.Tracks.FindIndex(t => Math.Abs(t.Position * 92 / 60 - 48) < 1e-6);
+        Assert.Equal(16 * 60 / 92.0 + 32 * 60 / 100.0, retimed.Tracks[chorus].Position, 3);
+        Assert.All(retimed.Tracks, t => Assert.True(File.Exists(t.File) && t.Duration > 0));
+    }
 }
