@@ -7,11 +7,13 @@ public sealed partial class MainWindow
 {
     bool Show(Window window) { engine.StopPlayback(); return window.ShowDialog() == true; }
 
-    /// <summary>A MIDI clip: the pattern rendered with its sound, fitted to the session's tempo.</summary>
+    /// <summary>A MIDI clip: the pattern rendered with its sound (its VST3 instrument when it names one), fitted to the session's tempo.</summary>
     async Task<AudioTrack> Render(MidiPattern pattern, double bpm, string name, AudioTrack? replacing, string rendered = "")
     {
         string file = Path.Combine(SessionMediaFolder, "Instrument-" + Guid.NewGuid().ToString("N") + ".wav");
-        if (rendered != "") File.Copy(rendered, file); else await Task.Run(() => MidiStudio.Render(pattern, bpm, file));
+        if (rendered != "") File.Copy(rendered, file);
+        else if (pattern.VstModule != "") await VstPlugins.RunIsolatedAsync(new PluginJob { Module = pattern.VstModule, StateBase64 = pattern.VstState, Parameters = pattern.VstParameters, Midi = pattern, Bpm = bpm, Output = file }, SessionMediaFolder);
+        else await Task.Run(() => MidiStudio.Render(pattern, bpm, file));
         double position = replacing?.Position ?? timeline.Playhead;
         await Task.Run(() => BeatWarp.FitInstrument(file, bpm, position, session));
         var clip = replacing == null ? new AudioTrack { Name = name, Color = "#AD99FF" } : ClipEdits.Copy(replacing);
@@ -33,6 +35,9 @@ public sealed partial class MainWindow
 
     async Task BeatTool(AudioTrack? clip)
     {
+        // The banks remember the notes they made; piano-roll edits since then are replaced only when the user agrees.
+        if (clip?.Midi?.BeatProject is { } project && project.GeneratedNotesHash != BeatProject.NotesHash(clip.Midi.Notes)
+            && !StudioDialog.Confirm(this, "This beat's notes were edited in the piano roll. Beat Director replaces them with its banks when you keep the beat. Continue?")) return;
         var beat = new BeatStudioWindow(this, session.Bpm, clip?.Midi?.BeatProject);
         if (!Show(beat)) return;
         var pattern = beat.Pattern;
@@ -56,16 +61,16 @@ public sealed partial class MainWindow
 
     async Task SoundTool(string instrument)
     {
-        var clip = session.Tracks.FirstOrDefault(t => t.Id == timeline.SelectedId && t.Midi != null);
+        var clip = session.Tracks.FirstOrDefault(t => t.Id == timeline.SelectedId && t.Midi?.Instrument == instrument);
         var pattern = clip?.Midi ?? new MidiPattern { Instrument = instrument, Beats = 4, Notes = [new() { Beat = 0, Length = 2, Note = 60 }], Sampler = instrument == "VALVALIN Sampler" ? new() : null };
         var design = new SoundDesignWindow(this, pattern);
         if (!Show(design)) return;
         await Put(await Render(design.Pattern, session.Bpm, design.Pattern.Instrument, clip), clip);
     }
 
-    Task LibraryTool() { new SoundLibraryWindow(this, Import).ShowDialog(); return Task.CompletedTask; }
+    Task LibraryTool() { new SoundLibraryWindow(this, (file, name) => Import(file, name)).ShowDialog(); return Task.CompletedTask; }
 
-    Task PortalTool() { new BeatPortalWindow(this, Import).ShowDialog(); return Task.CompletedTask; }
+    Task PortalTool() { new BeatPortalWindow(this, (file, title) => Import(file, title, analyse: true)).ShowDialog(); return Task.CompletedTask; }
 
     Task SongStarterTool()
     {
@@ -126,7 +131,7 @@ public sealed partial class MainWindow
     Task ShapeVoice()
     {
         var selected = Selected();
-        new StudioAssistantWindow(this, session, selected, SessionMediaFolder, Replace).Show();
+        new StudioAssistantWindow(this, session, selected, SessionMediaFolder, Replace).ShowDialog();
         return Task.CompletedTask;
     }
 
@@ -166,14 +171,15 @@ public sealed partial class MainWindow
         if (!Show(plugin) || plugin.PreviewFile == "") return;
         if (instrument)
         {
-            var pattern = selected.Midi!; pattern.VstModule = plugin.ModulePath; pattern.VstState = plugin.StateBase64; pattern.VstParameters = plugin.ParameterValues;
+            var pattern = ClipEdits.Copy(selected).Midi!; pattern.VstModule = plugin.ModulePath; pattern.VstState = plugin.StateBase64; pattern.VstParameters = plugin.ParameterValues;
             await Put(await Render(pattern, session.Bpm, selected.Name, selected, plugin.PreviewFile), selected);
             return;
         }
-        // The processed audio replaces the clip's file; the source it came from is retained.
+        // The processed audio replaces the clip's file with its timing kept (latency is trimmed), so
+        // the clip's automation stays; the source it came from is retained.
         var processed = ClipEdits.Copy(selected);
         BeatWarp.Retain(processed);
-        processed.File = plugin.PreviewFile; processed.SourceIn = 0; processed.SourceOut = 0; processed.GainAutomation = []; processed.PanAutomation = [];
+        processed.File = plugin.PreviewFile; processed.SourceIn = 0; processed.SourceOut = 0;
         AudioFiles.Inspect(processed);
         await Put(processed, selected);
     }

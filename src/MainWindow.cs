@@ -362,14 +362,24 @@ public sealed partial class MainWindow : Window
         Load(collected); dirty = false; Title = "VALVALIN · " + session.Name; status.Text = "Saved " + Path.GetFileName(projectPath) + ".";
     }
 
-    /// <summary>Adds an audio file as a clip on a new lane at the playhead.</summary>
-    Task Import(string file, string name)
+    /// <summary>
+    /// Adds an audio file as a clip on a new lane at the playhead. A beat analysed as the session's
+    /// first clip also sets the session's tempo and key, in the same undo step.
+    /// </summary>
+    async Task Import(string file, string name, bool analyse = false)
     {
         var clip = new AudioTrack { File = Path.GetFullPath(file), Name = name, Position = timeline.Playhead };
         AudioFiles.Inspect(clip);
         if (clip.SourceOut <= clip.SourceIn) throw new InvalidDataException("This file holds no audio.");
-        Edit(() => { session.Tracks.Add(clip); timeline.SelectedId = clip.Id; });
-        status.Text = "Added " + name + "."; return Task.CompletedTask;
+        var report = analyse && session.Tracks.Count == 0 ? await Task.Run(() => MusicAnalysis.Analyze(ClipAudio.Load(clip))) : null;
+        Edit(() =>
+        {
+            session.Tracks.Add(clip); timeline.SelectedId = clip.Id;
+            // As in the voice assistant, a tempo the analysis could not find changes neither value.
+            if (report?.Bpm > 0) { session.Bpm = report.Bpm; session.Key = report.Key; }
+        });
+        if (report?.Bpm > 0) { backdrop.SetTempo(session.Bpm, preferences.BeatSync); status.Text = $"Added {name} · estimated {session.Bpm:0.0} BPM, {session.Key}."; }
+        else status.Text = "Added " + name + ".";
     }
 
     async Task ImportAudio()

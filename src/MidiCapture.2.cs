@@ -108,7 +108,10 @@ public sealed class MidiEditorWindow : Window
     private readonly TextBlock status;
     public MidiPattern Pattern { get { return roll.Pattern; } }
     public double Tempo { get; private set; }
-    public string RenderedPluginFile { get; private set; } = "";
+    string pluginRender = "", pluginRenderFor = "";
+    /// <summary>The VST3 instrument render, while the pattern and tempo are still those it was made from.</summary>
+    public string RenderedPluginFile => pluginRenderFor == RenderKey() ? pluginRender : "";
+    string RenderKey() => System.Text.Json.JsonSerializer.Serialize(roll.Pattern) + "@" + Tempo.ToString(CultureInfo.InvariantCulture);
     public MidiEditorWindow(MainWindow owner, MidiPattern? pattern, double bpm)
     {
         Tempo = bpm;
@@ -171,7 +174,7 @@ public sealed class MidiEditorWindow : Window
                 roll.Pattern.VstParameters.Select(p => new PluginParameter(p.Key, "", p.Value)));
             if (plugin.ShowDialog() != true) return;
             roll.Pattern.VstModule = plugin.ModulePath; roll.Pattern.VstState = plugin.StateBase64; roll.Pattern.VstParameters = plugin.ParameterValues;
-            RenderedPluginFile = plugin.PreviewFile; status.Text = "The VST3 instrument render is kept with this clip.";
+            pluginRender = plugin.PreviewFile; pluginRenderFor = RenderKey(); status.Text = "The VST3 instrument render is kept with this clip.";
         });
         Action("Keep notes", () => { Read(); if (roll.Pattern.Notes.Count == 0) throw new InvalidOperationException("Add a note first."); DialogResult = true; });
         actions.Children.Add(new Button { Content = "Cancel", IsCancel = true });

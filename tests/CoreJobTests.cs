@@ -165,6 +165,17 @@ public class CoreJobTests
     }
 
     [Fact]
+    public void AnalysisReadsTheTempoAndKeyOfABeat()
+    {
+        // An A minor chord struck on every beat at 100 BPM, each stroke decaying before the next.
+        int beat = 48000 * 60 / 100;
+        float[] beats = Enumerable.Range(0, beat * 32).Select(i => (float)(Math.Exp(-(i % beat) / 4800.0) * new[] { 220.0, 261.63, 329.63 }.Sum(hz => .2 * Math.Sin(2 * Math.PI * hz * i / 48000)))).ToArray();
+        var report = MusicAnalysis.Analyze(new ClipAudio(beats, 48000, 1));
+        Assert.InRange(report.Bpm, 98, 102);
+        Assert.Equal("A minor", report.Key);
+    }
+
+    [Fact]
     public async Task RecordingSpoolKeepsOrderAndSurfacesFailures()
     {
         string folder = TestAudio.Folder();
