@@ -371,7 +371,8 @@ public sealed partial class MainWindow : Window
         var clip = new AudioTrack { File = Path.GetFullPath(file), Name = name, Position = timeline.Playhead };
         AudioFiles.Inspect(clip);
         if (clip.SourceOut <= clip.SourceIn) throw new InvalidDataException("This file holds no audio.");
-        var report = analyse && session.Tracks.Count == 0 ? await Task.Run(() => MusicAnalysis.Analyze(ClipAudio.Load(clip))) : null;
+        // The analysis loads the clip whole, which ClipAudio allows up to ten minutes.
+        var report = analyse && session.Tracks.Count == 0 && clip.Duration <= 600 ? await Task.Run(() => MusicAnalysis.Analyze(ClipAudio.Load(clip))) : null;
         Edit(() =>
         {
             session.Tracks.Add(clip); timeline.SelectedId = clip.Id;
