@@ -91,7 +91,7 @@ public sealed class AudioEngine : IDisposable
                 }
                 catch (OperationCanceledException) { ready.TrySetCanceled(); }
                 catch (Exception e) { if (cancellation == cts) LastError = e.Message; ready.TrySetException(e); }
-                finally { draining.Complete(); }
+                finally { draining.Complete(); ready.TrySetResult(); }
             }
         });
         await ready.Task;

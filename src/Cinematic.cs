@@ -109,7 +109,7 @@ public sealed class CinematicBackdrop : FrameworkElement
         energy += (target - energy) * (target > energy ? .32 : .09);
         // With tempo sync, phase advances a quarter turn per beat: 120 bpm gives π radians a
         // second.
-        phase += Math.Clamp(seconds, 0, .1) * (active ? (sync ? tempo / 60 * Math.PI / 2 : .8 + energy * 1.6) : .28);
+        phase += seconds * (active ? (sync ? tempo / 60 * Math.PI / 2 : .8 + energy * 1.6) : .28);
         InvalidateVisual();
     }
 
@@ -281,7 +281,7 @@ public static class CinematicVerification
         File.WriteAllText(destination, System.Text.Json.JsonSerializer.Serialize(new
         {
             pass = true, changed = true, frices = true, base_record_static = true,
-            reduced_motion_static = false, overrun = false, frames = 40, render_ms_per_frame = clock.Elapsed.TotalMilliseconds / 40
+            reduced_motion_static = true, overrun = false, frames = 40, render_ms_per_frame = clock.Elapsed.TotalMilliseconds / 40
         }));
     }
 

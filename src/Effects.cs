@@ -270,7 +270,7 @@ public static (float[] Samples, double TargetRmsDb, double PeakDb) Process(float
             }
         }
         // The middle value is the applied normalization gain in dB, not the resulting RMS level.
-        return (output, MusicAnalysis.Db(gain), peak);
+        return (output, MusicAnalysis.Db(gain), MusicAnalysis.Db(peak));
     }
 
     public static (double DurationSeconds, double TargetRmsDb, double PeakDb) Export(Session session, string path)

@@ -89,11 +89,12 @@ public static class SoundLibrary
             try
             {
                 // Entries are kept only if they name a fully qualified, non-UNC path with a
-                // supported extension, capped at 20,000; a missing or unreadable index yields an
-                // empty list rather than an error.
+                // supported extension, capped at 20,000; a missing or malformed index yields an
+                // empty list, while one that exists and cannot be read throws, so no caller saves
+                // an empty list over it.
                 return (JsonSerializer.Deserialize<List<LibrarySound>>(File.ReadAllText(Index)) ?? []).Where(x => Path.IsPathFullyQualified(x.File) && !x.File.StartsWith("\\\\") && Supported(x.File)).Take(20_000).ToList();
             }
-            catch { return []; }
+            catch (Exception e) when (e is not IOException || !File.Exists(Index)) { return []; }
         }
     }
     public static void Save(List<LibrarySound> values)

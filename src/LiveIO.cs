@@ -215,6 +215,7 @@ public sealed class AsioRecordingSession : IDisposable
 			if (monitor != null)
 				await monitor.FinishAsync();
 		} finally {
+			monitor?.Dispose();
 			try {
 				driver.Dispose();
 			} catch (Exception exception) {

@@ -26,7 +26,7 @@ public static class LocalSongCoach
             if (key is not ("SystemRoot" or "WINDIR" or "TEMP" or "TMP" or "LOCALAPPDATA" or "USERPROFILE")) startInfo.Environment.Remove(key);
         // Context is cut to its first 1000 characters; an empty context leaves only the label.
         string system = "You are VALVALIN's local music drafting helper. Give concise useful drafts, not promises. Do not claim to hear audio or change a project. Do not give health, legal or financial advice. For VALVALIN controls use only these facts: Bring a beat imports audio or creates original backing. Microphone setup configures recording. Shape your voice previews pitch and effects. Finish your song exports WAV. More tools opens instruments, mixing and editing. Advanced reveals detailed controls. Local text drafts never run commands or edit audio.\nProject context: " + context[..Math.Min(1000, context.Length)];
-        foreach (string argument in new[] { "--model", model, "--system-prompt", system, "--prompt", prompt, "--single-turn", "--simple-io", "--no-display-prompt", "--no-show-timings", "--no-escape", "--log-disable", "--color", "off", "--ctx-size", "2048", "--threads", "4", "--n-predict", "420" })
+        foreach (string argument in new[] { "--model", model, "--system-prompt", system, "--prompt", prompt, "--single-turn", "--simple-io", "--no-show-timings", "--no-escape", "--log-disable", "--color", "off", "--ctx-size", "2048", "--threads", "4", "--n-predict", "420" })
             startInfo.ArgumentList.Add(argument);
         // Linked to the caller's token, so either the caller or the three minute limit stops the
         // process.

@@ -186,10 +186,10 @@ public sealed class ProducerWindow : Window
         status.Text = "Session review ready. Lower technical scores flag clipping, excessive silence/noise or pitch distance from the selected key; listen before choosing.";
     }
     /// <summary>
-    /// Analysis runs only when no reports exist yet, so the tasks that need scores analyze on first
-    /// use and reuse the results afterwards.
+    /// Analysis runs until every audio clip has a report, so the tasks that need scores analyze on
+    /// first use, again after a cancelled or failed analysis, and reuse complete results afterwards.
     /// </summary>
-    private async Task Ensure() { if (analyses.Count == 0) await Analyze(); }
+    private async Task Ensure() { if (analyses.Count < original.Tracks.Count(t => t.Midi == null)) await Analyze(); }
     private void Ready(Session result, string message)
     { preview = result; status.Text = "PREVIEW READY · " + message + " Audition Before / Preview, then apply. Undo restores the previous session."; apply.IsEnabled = true; }
     private async Task Strongest()

@@ -58,7 +58,7 @@ public sealed class ProductionVisual : FrameworkElement
                 var y = mode == "loudness" ? 30 + (h - 50) * (1f - (data[i] + 70) / 70) : h * .55 - data[i] * (h * .36);
                 if (i == 0) c.BeginFigure(new Point(x, y), false, false); else c.LineTo(new Point(x, y), true, false);
             }
-            dc.DrawGeometry(null, new Pen(color, 1.7), geometry);
+            c.Close(); dc.DrawGeometry(null, new Pen(color, 1.7), geometry);
         }
         // Too small to draw anything meaningful, so nothing at all is rendered.
         if (w < 20 || h < 20) return; var cyan = new SolidColorBrush(Color.FromRgb(100, 240, 220)); var violet = new SolidColorBrush(Color.FromRgb(178, 148, 255));

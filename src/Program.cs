@@ -138,7 +138,7 @@ public static class FormantProcessor {
         }
         // Matches the output RMS to the input and also caps the peak at 0.98; an all-silent input
         // gives infinity or NaN, which becomes unity gain.
-        double gain = Math.Min(Math.Sqrt(before / Math.Max(1e-20, after)), peak > .98 ? .98 / peak : double.PositiveInfinity);
+        double gain = Math.Min(Math.Sqrt(before / Math.Max(1e-20, after)), .98 / peak);
         if (!double.IsFinite(gain)) gain = 1;
         for (int i = 0; i < output.Length; i++) output[i] = (float)(output[i] * gain);
         return new(output, audio.Rate, audio.Channels);

@@ -92,6 +92,7 @@ public static class ProjectStore
             }
             // Network paths are refused only after resolution, since a relative path could resolve
             // to one.
+            if (t.RetainedFiles.Any(f => f.StartsWith(@"\\"))) throw new InvalidDataException("Network retained-media references are not supported.");
             if (t.OriginalFile.StartsWith(@"\\")) throw new InvalidDataException("Network original-media references are not supported.");
             if (t.File.StartsWith(@"\\")) throw new InvalidDataException("Network media references are not supported. Copy the audio locally before opening this session.");
         }

@@ -352,15 +352,15 @@ public sealed class StudioAssistantWindow : Window
         }
         if(request.Contains("clip")&&!request.Contains("clean")){
             var loaded=await Task.Run(()=>ClipAudio.Load(target,600));
-            var found=new List<string>();
+            var found=new List<string>();int last=-loaded.Rate;
             for(int f=0;f<loaded.Frames;f++)
             {
                 // A frame counts as clipped when any channel reaches ±0.999.
                 bool hit=false;for(int c=0;c<loaded.Channels;c++)hit|=Math.Abs(loaded.Samples[f*loaded.Channels+c])>=.999f;
-                // The first hit is always recorded. After that, only hits on frames that are
-                // multiples of a tenth of a second (Rate/10) are recorded, up to 30. Times are on
+                // The first hit is always recorded. After that, a hit is recorded only a tenth of a
+                // second (Rate/10) or more after the last recorded one, up to 30. Times are on
                 // the timeline: position + frame / rate.
-                if(hit&&(found.Count==0||f%(loaded.Rate/10)==0)){found.Add($"{target.Position+f/(double)loaded.Rate:0.000}s");if(found.Count>=30)break;}
+                if(hit&&f-last>=loaded.Rate/10){last=f;found.Add($"{target.Position+f/(double)loaded.Rate:0.000}s");if(found.Count>=30)break;}
             }
             plan.Text=found.Count==0?"No samples at or above ±0.999 were found.":"CLIPPING LOCATIONS (first 30)\n"+string.Join(" · ",found)+"\nSource clipping cannot be undone with an effect. Lower hardware input gain for a new take.";
             return;

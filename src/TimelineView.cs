@@ -148,6 +148,8 @@ public sealed class TimelineView : FrameworkElement
             ClipDragged?.Invoke(track,proposedPosition,proposedIn,proposedOut,proposedLane);
         InvalidateVisual();
     }
+    // A drag whose capture is lost ends without an edit, so a later release commits nothing stale.
+    protected override void OnLostMouseCapture(MouseEventArgs e) { base.OnLostMouseCapture(e); if(dragging is null)return; dragging=null; InvalidateVisual(); }
     protected override void OnMouseRightButtonUp(MouseButtonEventArgs e)
     {
         base.OnMouseRightButtonUp(e);

@@ -90,7 +90,7 @@ public static class StudioVerification
         var medianHz=clean.Length==0?0:clean[clean.Length/2];
         // The check converts to cents, 1200·log2(f/440). 432 Hz starts about 31 cents flat, so the
         // check needs correction to land near A4.
-        Check(medianHz>0&&Math.Abs(1200*Math.Log2(medianHz/440))<35,"Live pitch: streaming 432 Hz correction approaches A4 within 35 cents");
+        Check(medianHz>0&&Math.Abs(1200*Math.Log2(medianHz/440))<10,"Live pitch: streaming 432 Hz correction approaches A4 within 10 cents");
         var sameCorrection=new float[singing.Length];var chunkCorrector=new LivePitch(correction);
         for(int i=0;i<singing.Length;i+=257){int c=Math.Min(257,singing.Length-i);chunkCorrector.Process(singing.AsSpan(i,c),sameCorrection.AsSpan(i,c));}
         Check(sameCorrection.SequenceEqual(corrected)&&corrected.All(float.IsFinite),"Live pitch: results are independent of device block boundaries and remain finite");

@@ -274,6 +274,7 @@ public sealed class PluginStudioWindow : Window
         this.bpm = bpm;
         this.instrument = instrument;
         StateBase64 = state;
+        foreach (var parameter in initial) allValues[parameter.Id] = parameter.Value;
         audition = new AudioEngine();
         Width = 640; Height = 600; WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = Brushes.Black; Title = $"{VstPlugins.DisplayIdentity(module)} · VALVALIN"; Icon = owner.Icon;

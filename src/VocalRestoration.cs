@@ -117,7 +117,7 @@ public static class VocalRestoration
                     // Spectral subtraction gain with a floor: at NoiseReduction 1 the power gain
                     // never falls below 0.0625, so a bin is cut by at most 12 dB before breath
                     // scaling.
-                    double scale = options.NoiseReduction == 0 ? 1 : Math.Sqrt(Math.Clamp(1 - options.NoiseReduction * 1.5 * noise[ch][i] / Math.Max(1e-18, p), Math.Pow(1 - options.NoiseReduction * .75, 2), 1)) * breathScale;
+                    double scale = (options.NoiseReduction == 0 ? 1 : Math.Sqrt(Math.Clamp(1 - options.NoiseReduction * 1.5 * noise[ch][i] / Math.Max(1e-18, p), Math.Pow(1 - options.NoiseReduction * .75, 2), 1))) * breathScale;
                     spectrum[i] *= scale;
                 }
                 SpectralTransform.Fft(spectrum, true);

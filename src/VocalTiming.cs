@@ -50,15 +50,16 @@ public static class VocalTiming
         {
             int start = (int)Math.Round(edit.Start*audio.Rate), end = Math.Min(audio.Frames,(int)Math.Round(edit.End*audio.Rate));
             int destination = (int)Math.Round(edit.DestinationStart*audio.Rate);
-            // Destination length is clamped so writing never runs past the last frame.
-            int length = Math.Min(audio.Frames-destination,(int)Math.Round((edit.DestinationEnd-edit.DestinationStart)*audio.Rate));
+            // Destination length is held to the 0.5–2× range in frames, which separate rounding of
+            // the two ends can leave; writing stops at the last frame.
+            int length = Math.Clamp((int)Math.Round((edit.DestinationEnd-edit.DestinationStart)*audio.Rate),(end-start+1)/2,(end-start)*2);
             // Slices are read from the original samples, never from the output being edited.
             var slice = new float[(end-start)*audio.Channels]; Array.Copy(audio.Samples,start*audio.Channels,slice,0,slice.Length);
             var stretched = Stretch(new ClipAudio(slice,audio.Rate,audio.Channels),length);
             // Crossfade of up to 10 ms, or a quarter of the region if shorter, at each end into
             // whatever the output already holds.
             int fade = Math.Min(audio.Rate/100,length/4);
-            for (int i=0;i<length;i++)
+            for (int i=0;i<length&&destination+i<audio.Frames;i++)
             {
                 double gain = fade==0 ? 1 : Math.Clamp(Math.Min(i,length-1-i)/(double)fade,0,1);
                 for(int ch=0;ch<audio.Channels;ch++)

@@ -74,6 +74,10 @@ public class CoreJobTests
         double after = MusicAnalysis.DetectPitch(corrected.Mono(), 48000, 60000, 4096).Hertz;
         Assert.True(Math.Abs(TestAudio.Cents(before, 440)) > 25);
         Assert.True(Math.Abs(TestAudio.Cents(after, 440)) < 10, $"corrected to {after} Hz");
+        // A 2× timing region whose ends round apart in frames is applied, as Validate accepted it.
+        Assert.Equal(sung.Length, VocalTiming.Apply(new ClipAudio(sung, 48000, 1), [new TimingRegion(.600011, .7, .8, .999978)]).Samples.Length);
+        // A formant shift that thins the sound stays under the 0.98 peak cap.
+        Assert.True(ValvalinPitchEngine.Correct(new ClipAudio(TestAudio.Sine(200, 48000, .9), 48000, 1), new PitchSettings(Strength: 0, FormantSemitones: -6)).Samples.Max(Math.Abs) <= .98f);
     }
 
     [Fact]
@@ -87,6 +91,8 @@ public class CoreJobTests
         double Power(float[] x) => x.Skip(4800).Take(9600).Average(v => (double)v * v);
         Assert.True(Power(restored.Audio.Samples) < Power(noisy) * .5);
         Assert.Equal(noisy.Length, restored.Audio.Samples.Length);
+        var breathless = VocalRestoration.Process(new ClipAudio(noisy, 48000, 1), new RestorationOptions { NoiseReduction = 0, BreathReduction = 1 });
+        Assert.True(breathless.BreathCandidates > 0 && Power(breathless.Audio.Samples) < Power(noisy) * .5);
 
         Assert.Throws<InvalidDataException>(() => new RestorationOptions { ProfileStart = 1, ProfileEnd = 3 }.Validate(2));
         Assert.Throws<InvalidDataException>(() => new RestorationOptions { NoiseReduction = 1.2 }.Validate(2));
@@ -122,7 +128,32 @@ public class CoreJobTests
         Assert.InRange(reader.TotalTime.TotalSeconds, 2.99, 3.2);
         Assert.InRange(result.After.IntegratedLufs!.Value, -17, -15);
         Assert.True(result.After.TruePeakDb <= -.9);
+        var mastered = Mastering.Process(TestAudio.Sine(220, 9600, .5));
+        Assert.Equal(MusicAnalysis.Db(mastered.Samples.Max(Math.Abs)), mastered.PeakDb, 3);
         Assert.Throws<InvalidDataException>(() => StudioExport.Render(session, output, new ExportOptions { Rate = 22050 }));
+    }
+
+    [Fact]
+    public async Task PlaybackStoppedWhileFillingReturns()
+    {
+        var track = TestAudio.Track(TestAudio.Folder(), TestAudio.Sine(220, 96000));
+        using var engine = new AudioEngine();
+        for (int i = 0; i < 10; i++)
+        {
+            var play = engine.PlayAsync(new Session { Tracks = [track] }, 0, -1);
+            engine.StopPlayback();
+            Assert.Same(play, await Task.WhenAny(play, Task.Delay(5000)));
+        }
+    }
+
+    [Fact]
+    public void ALibraryIndexThatCannotBeReadIsNotOverwritten()
+    {
+        string folder = TestAudio.Folder(), kept = Path.Combine(folder, "kept.wav");
+        SoundLibrary.Remember(kept);
+        using (new FileStream(Path.Combine(SoundLibrary.Folder, "sounds.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => SoundLibrary.Remember(Path.Combine(folder, "later.wav")));
+        Assert.Contains(SoundLibrary.Read(), s => s.File == kept);
     }
 
     [Fact]
