@@ -19,13 +19,13 @@ public static class AdvancedPitchVerification
   // Three seconds of vibrato: pitch swings ±0.18 semitone at 5 Hz around MIDI 68.8, 20 cents flat
   // of A4. Accumulating phase keeps the waveform continuous while frequency moves.
   var wave=new float[144000];double p=0;for(int i=0;i<wave.Length;i++){double m=68.8+.18*Math.Sin(Math.PI*10*i/48000);double f=440*Math.Pow(2,(m-69)/12);p+=Math.PI*2*f/48000;wave[i]=(float)(.3*Math.Sin(p));}
-  var clip2=new ClipAudio(wave,48000,1);
-  var hard=ValvalinPitchEngine.Correct(clip2,new PitchSettings(0,"Chromatic",1,30,0,0,true,0,null,null));
-  var natural=ValvalinPitchEngine.Correct(clip2,new PitchSettings(0,"Chromatic",1,0,0,0,false,0,null,null));
-  double before=VibratoDepth(Deviations(clip2)),nat=VibratoDepth(Deviations(hard)),hardD=VibratoDepth(Deviations(natural));
+  var vibrato=new ClipAudio(wave,48000,1);
+  var natural=ValvalinPitchEngine.Correct(vibrato,new PitchSettings(0,"Chromatic",1,30,0,0,true,0,null,null));
+  var hard=ValvalinPitchEngine.Correct(vibrato,new PitchSettings(0,"Chromatic",1,0,0,0,false,0,null,null));
+  double before=VibratoDepth(Deviations(vibrato)),nat=VibratoDepth(Deviations(natural)),hardD=VibratoDepth(Deviations(hard));
   File.WriteAllText(Path.Combine(folder,"vibrato-measurement.txt"),$"Before {before:F5} semitones; Natural {nat:F5}; Hard {hardD:F5}");
   Check(nat>before*.55&&hardD<nat*.8,"Vibrato control: Natural retains modulation while Hard quantizes it",ref checks);
-  clip2.Write(Path.Combine(folder,"vibrato-before.wav"));hard.Write(Path.Combine(folder,"vibrato-natural.wav"));natural.Write(Path.Combine(folder,"vibrato-hard.wav"));
+  vibrato.Write(Path.Combine(folder,"vibrato-before.wav"));natural.Write(Path.Combine(folder,"vibrato-natural.wav"));hard.Write(Path.Combine(folder,"vibrato-hard.wav"));
   // Vowel with 40 harmonics of 120 Hz (up to 4800 Hz), shaped by bumps at 500, 1500 and 2600 Hz
   // with a 1/sqrt(h) tilt; e records the raw peak for the rescale to 0.45 below.
   var vowel=new float[96000];double e=0;for(int i=0;i<vowel.Length;i++){double v=0;for(int h=1;h<=40;h++){double f=120*h,envFormant=Math.Exp(-Math.Pow((f-500)/110,2)/2)+.7*Math.Exp(-Math.Pow((f-1500)/180,2)/2)+.4*Math.Exp(-Math.Pow((f-2600)/220,2)/2);v+=envFormant/Math.Sqrt(h)*Math.Sin(Math.PI*2*f*i/48000);}vowel[i]=(float)v;e=Math.Max(e,Math.Abs(v));}

@@ -419,17 +419,17 @@ public sealed class SessionMixer : ISampleProvider, IDisposable
 		Peak = 0;
 		while (written < frames) {
 			if (available == 0) {
-				int count2 = ReadDry(512);
+				int dryFrames = ReadDry(512);
 				// Past the end, silence is pushed through the plugins so the latency-delayed final
 				// frames still come out.
-				if (count2 == 0) {
+				if (dryFrames == 0) {
 					Array.Clear(block);
 					Array.Clear(sidechain);
-					count2 = 512;
+					dryFrames = 512;
 				}
-				plugins?.Process(block, count2, sidechain);
+				plugins?.Process(block, dryFrames, sidechain);
 				at = 0;
-				available = count2;
+				available = dryFrames;
 				// Plugin latency is dropped once from the start of the output, so playback lines
 				// up with the timeline.
 				int dropped = Math.Min(skip, available);

@@ -105,7 +105,7 @@ public static class StudioExport
             // example, with a -1 dB ceiling and a measured peak of 0.95, the trim is about
             // 0.885/0.95 ≈ 0.93. The trim never boosts.
             double trim = settings.Master && peak > 0 ? Math.Min(1, Math.Pow(10, (settings.CeilingDb - .05) / 20) / peak) : 1;
-            var peakMeter = new TruePeakMeter(); var random = new Random(71219); long final47 = 0, finalFrames = (long)Math.Round(session.Duration * settings.Rate);
+            var peakMeter = new TruePeakMeter(); var random = new Random(71219); long finalWritten = 0, finalFrames = (long)Math.Round(session.Duration * settings.Rate);
             using (var reader = new NAudio.Wave.AudioFileReader(mastered))
             using (var writer = new NAudio.Wave.WaveFileWriter(final, settings.Bits == 32 ? NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(settings.Rate, 2) : new NAudio.Wave.WaveFormat(settings.Rate, settings.Bits, 2)))
             {
@@ -135,7 +135,7 @@ public static class StudioExport
                         writer.Write(bytes, 0, count * bytesEach);
                     }
                     for (int i = 0; i < count; i += 2) peakMeter.Push(block[i], block[i + 1]);
-                    final47 += count / 2; progress?.Invoke(.8 + .2 * final47 / finalFrames);
+                    finalWritten += count / 2; progress?.Invoke(.8 + .2 * finalWritten / finalFrames);
                 }
             }
             double finalPeak = MusicAnalysis.Db(peakMeter.CompletedPeak());

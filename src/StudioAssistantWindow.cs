@@ -133,8 +133,8 @@ public sealed class StudioAssistantWindow : Window
         slidersGrid.Children.Add(rightSliders);
         pitch.Children.Add(slidersGrid);
         pitch.Children.Add(Label("3 / HEAR IT BEFORE YOU KEEP IT",11));
-        var preBtn=ActionButton("Create pitch preview",PreviewPitch);preBtn.Background=Ink("#226B68");
-        pitch.Children.Add(preBtn);
+        var previewButton=ActionButton("Create pitch preview",PreviewPitch);previewButton.Background=Ink("#226B68");
+        pitch.Children.Add(previewButton);
         var centrePanel=new StackPanel{Margin=new Thickness(8)};SliderControl(centrePanel,"Retune smoothing (ms)",retune,"0");centrePanel.Children.Add(pitchActivity);centrePanel.Children.Add(pitchPlot);
         centrePanel.Children.Add(Label("Drag notes to retune. Shift-drag moves timing; Ctrl-drag stretches. Cyan is original; violet is the preview. Use these controls when you want to edit individual notes.",11));
         SliderControl(centrePanel,"Humanize held notes",humanize,"P0");
@@ -177,8 +177,8 @@ public sealed class StudioAssistantWindow : Window
         // With no saved pitch settings, the key boxes start from the session key. This only
         // applies when the scale word is exactly "major" or "minor".
         if(track.PitchProcessing==null){
-            string[] parts=original.Key.Split(' '); int rn=Array.IndexOf(MusicAnalysis.Notes,parts[0]); bool major=parts.Length>1&&(parts[1]=="major"||parts[1]=="minor");
-            if(rn>=0&&major){this.root.SelectedIndex=rn;this.scale.SelectedIndex=parts[1]=="major"?1:2;}
+            string[] parts=original.Key.Split(' '); int rootIndex=Array.IndexOf(MusicAnalysis.Notes,parts[0]); bool majorOrMinor=parts.Length>1&&(parts[1]=="major"||parts[1]=="minor");
+            if(rootIndex>=0&&majorOrMinor){this.root.SelectedIndex=rootIndex;this.scale.SelectedIndex=parts[1]=="major"?1:2;}
         }
         var saved=track.PitchProcessing;
         // Restores the settings from the last render. SelectedItem needs the saved scale string to

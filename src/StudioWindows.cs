@@ -53,7 +53,7 @@ public sealed class StudioSettingsWindow : Window
         var measure = new Button { Content = "Measure from loopback recording…" };
         // The capture is read at 48 kHz for up to five seconds; the lag of the best match becomes
         // the offset.
-        measure.Click += (_, _) => { try { var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "WAV|*.wav" }; if (dialog.ShowDialog(this) != true) return; double ms = LatencyCalibration.Estimate(burst, wu(dialog.FileName, 5), 48000, 48000); offset.Text = ms.ToString("0.###", CultureInfo.InvariantCulture); result.Text = $"Measured {ms:0.0} ms of round-trip latency."; } catch (Exception exception) { result.Text = exception.Message; } };
+        measure.Click += (_, _) => { try { var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "WAV|*.wav" }; if (dialog.ShowDialog(this) != true) return; double ms = LatencyCalibration.Estimate(burst, ReadCapture(dialog.FileName, 5), 48000, 48000); offset.Text = ms.ToString("0.###", CultureInfo.InvariantCulture); result.Text = $"Measured {ms:0.0} ms of round-trip latency."; } catch (Exception exception) { result.Text = exception.Message; } };
         calibration.Children.Add(export); calibration.Children.Add(measure); panel.Children.Add(calibration); panel.Children.Add(result);
         asio = Box("Use an ASIO driver for recording and playback", useAsio);
         drivers = new ComboBox { Width = 320, HorizontalAlignment = HorizontalAlignment.Left };
@@ -115,7 +115,7 @@ public sealed class StudioSettingsWindow : Window
     public double LoopEnd => double.Parse(end.Text, CultureInfo.InvariantCulture);
     public PitchSettings LiveSettings => new(root.SelectedIndex, scale.SelectedItem?.ToString() ?? "Chromatic",
         strength.Value, retune.Value, 0, 0, false, 0, null, null);
-    internal static float[] wu(string file, int seconds)
+    internal static float[] ReadCapture(string file, int seconds)
     {
         using var reader = new AudioFileReader(file);
         if (reader.WaveFormat.SampleRate != 48_000) throw new InvalidDataException("Use 48 kHz files for this calibration.");

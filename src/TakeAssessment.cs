@@ -51,7 +51,7 @@ public static class SessionProducer
         // The noise floor is the 10th-percentile window level, e.g. 50 windows gives the sixth
         // quietest.
         var noise = MusicAnalysis.Db(rms.Length == 0 ? 0 : rms[Math.Min(rms.Length - 1, rms.Length / 10)]);
-        var clip0 = 100.0 * clipped / Math.Max(1, clip.Samples.Length);
+        var clippedPercent = 100.0 * clipped / Math.Max(1, clip.Samples.Length);
         // A window counts as silent below 10^-2.25 RMS, which is -45 dB.
         var silence = 100.0 * rmsValues.Count(v => v < Math.Pow(10, -2.25)) / Math.Max(1, rmsValues.Count);
         var cents = new List<double>();
@@ -86,10 +86,10 @@ public static class SessionProducer
         {
             var part = rmsValues.Skip(i).Take(10).ToArray();
             double silencePart = 100.0 * part.Count(v => v < Math.Pow(10, -2.25)) / Math.Max(1, part.Length);
-            windows.Add(Math.Clamp(100 - Math.Min(65, clip0 * 30) - silencePart * .3 - noisePenalty - pitchPenalty, 0, 100));
+            windows.Add(Math.Clamp(100 - Math.Min(65, clippedPercent * 30) - silencePart * .3 - noisePenalty - pitchPenalty, 0, 100));
         }
-        return new TakeAssessment(track.Id, track.Name, Math.Clamp(100 - Math.Min(65, clip0 * 30) - silence * .3 - noisePenalty - pitchPenalty, 0, 100),
-            MusicAnalysis.Db(peak), noise, clip0, silence, cents.Count == 0 ? null : cents.Average(), MusicAnalysis.FindPhrases(mono, clip.Rate, -45, .3, .06), windows, cues);
+        return new TakeAssessment(track.Id, track.Name, Math.Clamp(100 - Math.Min(65, clippedPercent * 30) - silence * .3 - noisePenalty - pitchPenalty, 0, 100),
+            MusicAnalysis.Db(peak), noise, clippedPercent, silence, cents.Count == 0 ? null : cents.Average(), MusicAnalysis.FindPhrases(mono, clip.Rate, -45, .3, .06), windows, cues);
     }
 
     public static List<AudioTrack> Group(Session session, string selected)
