@@ -204,7 +204,7 @@ public partial class App : Application
                 if (editor is MasterStudioWindow masterPreview)
                     await masterPreview.PrepareVisualPreviewAsync();
                 var element = (FrameworkElement)editor.Content;
-                double previewWidth = e.Args[0] == "--preview-producer" ? 1100 : 1100;
+                double previewWidth = 1100;
                 double previewHeight = 880;
                 element.Measure(new Size(previewWidth, previewHeight));
                 element.Arrange(new Rect(0, 0, previewWidth, previewHeight));

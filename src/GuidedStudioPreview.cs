@@ -45,7 +45,7 @@ public static class GuidedStudioPreview {
         // "focus" has no window of its own; it renders the owner after switching it into focus
         // mode.
         if (tool == "focus") owner.PrepareFocusPreview();
-        var root = window ?? (Window)owner;
+        var root = window ?? owner;
         double width = root.Width, height = root.Height;
         // The window is never shown, so layout is run by hand at the window's declared size before
         // rendering; a window without a set Width or Height gives NaN here.

@@ -136,8 +136,6 @@ public sealed partial class MainWindow : Window
         catch (Exception exception) { status.Text = exception.Message; }
     }
 
-    void Tool(Action action) => Tool(() => { action(); return Task.CompletedTask; });
-
     AudioTrack Selected() => session.Tracks.FirstOrDefault(t => t.Id == timeline.SelectedId) ?? throw new InvalidOperationException("Select a clip on the timeline first.");
 
     /// <summary>Each change to the session is one undo step.</summary>

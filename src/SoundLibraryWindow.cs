@@ -116,12 +116,12 @@ public sealed class SoundLibraryWindow : Window
         // Every button handler and the Loaded load go through here, so a second operation started
         // while one runs is dropped rather than queued.
         if (busy) return; busy = true;
-        // enabled ends false here and is only ever set back to true in the finally block, so the
-        // three buttons re-enable after each operation, success or failure.
-        bool enabled = scan.IsEnabled = hear.IsEnabled = use.IsEnabled = false;
+        // The three buttons are set back to enabled only in the finally block, so they re-enable
+        // after each operation, success or failure.
+        scan.IsEnabled = hear.IsEnabled = use.IsEnabled = false;
         try { await operation(); }
         catch (Exception exception) { status.Text = exception.Message; }
-        finally { busy = false; if (!closed) scan.IsEnabled = hear.IsEnabled = use.IsEnabled = enabled = true; }
+        finally { busy = false; if (!closed) scan.IsEnabled = hear.IsEnabled = use.IsEnabled = true; }
     }
     async Task Preview()
     {

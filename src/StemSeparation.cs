@@ -78,7 +78,7 @@ public static class StemSeparation
                     {
                         cancellation.ThrowIfCancellationRequested();
                         using var result = sessions[source].Run(new[] { NamedOnnxValue.CreateFromTensor(sessions[source].InputMetadata.Keys.Single(), tensor) }, sessions[source].OutputMetadata.Keys.ToArray(), run);
-                        masks[source] = ((NamedOnnxValue)result.First()).AsTensor<float>().ToArray();
+                        masks[source] = result.First().AsTensor<float>().ToArray();
                         if (masks[source].Length != real.Length || masks[source].Any(v => !float.IsFinite(v))) throw new InvalidDataException("A stem model returned an invalid spectrogram.");
                     }
                 }
