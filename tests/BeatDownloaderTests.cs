@@ -1,7 +1,7 @@
 using Valvalin;
 using Xunit;
 
-public class SlipTests
+public class BeatDownloaderTests
 {
     sealed class Collect : IProgress<string> { public readonly List<string> Lines = []; public void Report(string value) { lock (Lines) Lines.Add(value); } }
 
